@@ -21,6 +21,6 @@ public readonly record struct AudioAuth(Guid DeviceId, byte[] Key)
   public static AudioAuth FromBytes(ReadOnlySpan<byte> b)
   {
     // Input shorter than 48 bytes throws; bytes after offset 48 are ignored.
-    return new AudioAuth(new Guid(b.Slice(0, 16)), b.Slice(16, 32).ToArray());
+    return new AudioAuth(new Guid(b.Slice(0, 16).ToArray()), b.Slice(16, 32).ToArray());
   }
 }

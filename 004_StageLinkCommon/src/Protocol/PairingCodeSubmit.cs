@@ -14,5 +14,5 @@ public readonly record struct PairingCodeSubmit(Guid DeviceId, string Code)
     }
 
     public static PairingCodeSubmit FromBytes(ReadOnlySpan<byte> b) =>
-        new(new Guid(b[..16]), Encoding.ASCII.GetString(b.Slice(16, 6)).Trim());
+        new(new Guid(b[..16].ToArray()), Encoding.ASCII.GetString(b.Slice(16, 6)).Trim());
 }

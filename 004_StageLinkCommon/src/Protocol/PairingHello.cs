@@ -20,7 +20,7 @@ public readonly record struct PairingHello(Guid DeviceId, byte[]? Key, string De
 
     public static PairingHello FromBytes(ReadOnlySpan<byte> b)
     {
-        var id = new Guid(b[..16]);
+        var id = new Guid(b[..16].ToArray());
         byte[]? key = b[16] != 0 ? b[17..49].ToArray() : null;
         ushort len = BinaryPrimitives.ReadUInt16LittleEndian(b[49..51]);
         string name = Encoding.UTF8.GetString(b.Slice(51, len));

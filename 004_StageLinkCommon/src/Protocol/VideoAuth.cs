@@ -23,7 +23,7 @@ public readonly record struct VideoAuth(Guid DeviceId, byte[] Key)
     /// <summary>
     /// The input must hold at least 48 bytes; Slice throws on shorter input.
     /// </summary>
-    public static VideoAuth FromBytes(ReadOnlySpan<byte> b) => new(new Guid(b.Slice(0, 16)), b.Slice(16, 32).ToArray());
+    public static VideoAuth FromBytes(ReadOnlySpan<byte> b) => new(new Guid(b.Slice(0, 16).ToArray()), b.Slice(16, 32).ToArray());
 }
 
 /// <summary>Changement de réglages : FPS (4, int32) + bitrate en bit/s (4, int32). 8 octets LE.</summary>

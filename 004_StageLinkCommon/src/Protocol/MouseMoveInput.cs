@@ -1,0 +1,20 @@
+using System;
+using System.Buffers.Binary;
+
+namespace StageLink.Common.Protocol;
+
+/// <summary>Déplacement absolu de la souris en coordonnées normalisées de la zone capturée.</summary>
+public readonly record struct MouseMoveInput(float NormX, float NormY)
+{
+    public byte[] ToBytes()
+    {
+        byte[] b = new byte[8];
+        BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(0, 4), BitConverter.SingleToInt32Bits(NormX));
+        BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(4, 4), BitConverter.SingleToInt32Bits(NormY));
+        return b;
+    }
+
+    public static MouseMoveInput FromBytes(ReadOnlySpan<byte> b) => new(
+        BitConverter.Int32BitsToSingle(BinaryPrimitives.ReadInt32LittleEndian(b[..4])),
+        BitConverter.Int32BitsToSingle(BinaryPrimitives.ReadInt32LittleEndian(b[4..8])));
+}
