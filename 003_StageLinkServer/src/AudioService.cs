@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using StageLink.Common.Log;
 using StageLink.Common.Protocol;
 using StageLink.Server.Audio;
 using StageLink.Server.Net;
@@ -169,10 +168,10 @@ public sealed class AudioService : IDisposable
                 var fmt = _capture!.WaveFormat;
                 bool isFloat = fmt.Encoding == NAudio.Wave.WaveFormatEncoding.IeeeFloat;
                 var info = new AudioFormatInfo(fmt.SampleRate, fmt.Channels, fmt.BitsPerSample, isFloat);
-                _audioServer.SendFrame(MessageType.AudioFormat, info.ToBytes());
+                _audioServer.SendFrame(MessageType.AudioFormatInfo, info.ToBytes());
             }
 
-            _audioServer.SendFrame(MessageType.AudioData, chunk);
+            _audioServer.SendFrame(MessageType.AudioFrame, chunk);
         }
     }
 

@@ -1132,7 +1132,7 @@ public sealed class ServerForm : Form
     private static string CategoryLabel(NetworkAdapterCategory category) => category switch
     {
         NetworkAdapterCategory.Ethernet => Loc.T("net.ethernet"),
-        NetworkAdapterCategory.Wifi => Loc.T("net.wifi"),
+        NetworkAdapterCategory.WiFi => Loc.T("net.wifi"),
         NetworkAdapterCategory.Hotspot => Loc.T("net.hotspot"),
         _ => Loc.T("net.other"),
     };
@@ -1152,9 +1152,9 @@ public sealed class ServerForm : Form
                 if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
 
                 var category = NetworkInterfaceClassifier.Classify(nic.Name, nic.Description, nic.NetworkInterfaceType);
-                // Adapters classified as Other are logged and skipped without reading their
+                // Virtual and VPN adapters (Excluded) are logged and skipped without reading their
                 // addresses.
-                if (category == NetworkAdapterCategory.Other)
+                if (category == NetworkAdapterCategory.Excluded)
                 {
                     diagnostics.Add($"ignoree (virtualisation/VPN) - nom \"{nic.Name}\", description \"{nic.Description}\"");
                     continue;

@@ -90,7 +90,7 @@ public sealed class ControlServer : IDisposable
                 // stream at once, so locking the client keeps frames from interleaving.
                 lock (client)
                 {
-                    MessageFramer.WriteMessage(client.GetStream(), MessageType.CursorShapeIndication, 0u, payload);
+                    MessageFramer.WriteMessage(client.GetStream(), MessageType.CursorShape, 0u, payload);
                 }
             }
             catch
@@ -110,7 +110,7 @@ public sealed class ControlServer : IDisposable
             {
                 lock (client)
                 {
-                    MessageFramer.WriteMessage(client.GetStream(), MessageType.CursorPositionIndication, 0u, payload);
+                    MessageFramer.WriteMessage(client.GetStream(), MessageType.CursorPosition, 0u, payload);
                 }
             }
             catch
@@ -144,7 +144,7 @@ public sealed class ControlServer : IDisposable
         {
             lock (client)
             {
-                MessageFramer.WriteMessage(client.GetStream(), MessageType.Text, 0u, textBytes);
+                MessageFramer.WriteMessage(client.GetStream(), MessageType.ClipboardTextSync, 0u, textBytes);
             }
         }
         catch
@@ -254,13 +254,13 @@ public sealed class ControlServer : IDisposable
                         }
                         continue;
                     }
-                    if (type == MessageType.HeartbeatPing)
+                    if (type == MessageType.Ping)
                     {
                         lock (client)
                         {
                             // The pong echoes the ping payload unchanged and is written under the
                             // client lock like every other write.
-                            MessageFramer.WriteMessage(stream, MessageType.HeartbeatPong, 0u, payload);
+                            MessageFramer.WriteMessage(stream, MessageType.Pong, 0u, payload);
                         }
                         continue;
                     }
@@ -314,32 +314,32 @@ public sealed class ControlServer : IDisposable
         // A result is sent for every hello or code submit, failure included; only Success
         // authorizes the connection.
         MessageFramer.WriteMessage(stream, MessageType.PairingResult, 0, result.ToBytes());
-        return result.Status == PairingStatus.Success;
+        return result.Status == PairingStatus.Approved;
     }
 
     private void Dispatch(MessageType type, byte[] payload)
     {
         switch (type)
         {
-            case MessageType.MouseMove:
+            case MessageType.InputMouseMove:
                 // Each payload is parsed by its own type; a parse or injection exception is
                 // swallowed by the caller's per-message catch.
                 var move = MouseMoveInput.FromBytes(payload);
                 InputInjector.MoveTo(move.NormX, move.NormY);
                 break;
-            case MessageType.MouseButton:
+            case MessageType.InputMouseButton:
                 var button = MouseButtonInput.FromBytes(payload);
                 InputInjector.MouseButton(button.Button, button.IsDown, button.NormX, button.NormY);
                 break;
-            case MessageType.MouseWheel:
+            case MessageType.InputMouseWheel:
                 var wheel = MouseWheelInput.FromBytes(payload);
                 InputInjector.MouseWheel(wheel.Delta);
                 break;
-            case MessageType.KeyboardKey:
+            case MessageType.InputKey:
                 var key = KeyInput.FromBytes(payload);
                 InputInjector.Key(key.VirtualKeyCode, key.IsDown);
                 break;
-            case MessageType.KeyboardText:
+            case MessageType.InputText:
                 var text = TextInput.FromBytes(payload);
                 InputInjector.Text(text.Text);
                 break;
@@ -347,7 +347,7 @@ public sealed class ControlServer : IDisposable
                 var settings = SettingsChangeInput.FromBytes(payload);
                 SettingsChanged?.Invoke(this, settings);
                 break;
-            case MessageType.Text:
+            case MessageType.ClipboardTextSync:
                 // Raw UTF-8 bytes from the phone clipboard — delivered verbatim so that
                 // characters outside the BMP (emoji, etc.) survive intact.
                 ClipboardTextReceived?.Invoke(this, payload);

@@ -52,11 +52,12 @@ public sealed class FileTransferServer : IDisposable
     /// and saved. The subscriber is responsible for deciding what to do with the
     /// file next — typically copying it to the clipboard and simulating a paste.
     /// </summary>
-    // (pastePath, fileName, fileSize, sourceDeviceName, remainingInPackage)
-    public event EventHandler<(string tempPath, string fileName, long fileSize, string deviceName, int remainingInPackage)>? FilePasteRequested;
+    // (pastePath, "fileName (sourceDeviceName)", fileSize, MD5 of the saved file, remainingInPackage)
+    public event EventHandler<(string TempFilePath, string SourceDescription, long FileSize, string Md5Hash, int Remaining)>? FilePasteRequested;
 
     /// <summary>Raised when a transfer fails to save, with a human-readable reason.</summary>
-    public event EventHandler<(string fileName, string reason)>? FileReceiveFailed;
+    /// The first element is the offered file name: nothing was saved.
+    public event EventHandler<(string TempFilePath, string Message)>? FileReceiveFailed;
 
     public void Start()
     {
@@ -141,22 +142,22 @@ public sealed class FileTransferServer : IDisposable
                 if (offer.FileSize < 0 || offer.FileSize > MaxFileSizeBytes)
                 {
                     StartupLog.Mark("filetransfer: ECHEC (taille refusee) - Fichier trop volumineux (plus de 2 Go).");
-                    MessageFramer.WriteMessage(stream, MessageType.FileTransferAck, 0, new FileTransferResult(false, "Fichier trop volumineux (plus de 2 Go).").ToBytes());
+                    MessageFramer.WriteMessage(stream, MessageType.FileTransferResult, 0, new FileTransferResult(false, "Fichier trop volumineux (plus de 2 Go).").ToBytes());
                     FileReceiveFailed?.Invoke(this, (offer.FileName, "Fichier trop volumineux (plus de 2 Go)."));
                     return;
                 }
 
-                string tempPath;
+                string savePath, tempPath;
                 try
                 {
-                    (_, tempPath) = ReceiveFileToTemp(stream, offer);
+                    (savePath, tempPath) = ReceiveFileToTemp(stream, offer);
                 }
                 catch (Exception saveEx)
                 {
                     StartupLog.Mark($"filetransfer: ECHEC reception - {saveEx.Message}");
                     try
                     {
-                        MessageFramer.WriteMessage(stream, MessageType.FileTransferAck, 0, new FileTransferResult(false, saveEx.Message).ToBytes());
+                        MessageFramer.WriteMessage(stream, MessageType.FileTransferResult, 0, new FileTransferResult(false, saveEx.Message).ToBytes());
                     }
                     catch
                     {
@@ -171,9 +172,12 @@ public sealed class FileTransferServer : IDisposable
 
                 // Sent only after the file is fully written and closed, so an Ack means the bytes
                 // are on disk.
-                MessageFramer.WriteMessage(stream, MessageType.FileTransferAck, 0, new FileTransferResult(true, "").ToBytes());
+                MessageFramer.WriteMessage(stream, MessageType.FileTransferResult, 0, new FileTransferResult(true, "").ToBytes());
 
-                FilePasteRequested?.Invoke(this, (tempPath, Path.GetFileName(offer.FileName), offer.FileSize, deviceName, offer.BatchRemaining));
+                string md5;
+                using (var saved = File.OpenRead(savePath)) using (var hash = System.Security.Cryptography.MD5.Create())
+                    md5 = Convert.ToHexString(hash.ComputeHash(saved)).ToLowerInvariant();
+                FilePasteRequested?.Invoke(this, (tempPath, $"{Path.GetFileName(offer.FileName)} ({deviceName})", offer.FileSize, md5, offer.BatchRemaining));
                 return;
             }
             catch (Exception ex)
@@ -215,7 +219,7 @@ public sealed class FileTransferServer : IDisposable
         // An offer name reduced to nothing falls back to "fichier".
         var fileName = parts.Length > 0 ? parts[^1] : "fichier";
         fileName = SanitizeName(fileName);
-        var folderParts = parts.Length > 1 ? parts[..^1].Select(SanitizeName).ToArray() : [];
+        var folderParts = parts.Length > 1 ? parts.SkipLast(1).Select(SanitizeName).ToArray() : [];
 
         return (folderParts, fileName);
     }

@@ -8,7 +8,7 @@ internal sealed class DemoState
     /// Resolved once on first use of the type. The file lives in the app data directory after any
     /// legacy migration.
     /// </summary>
-    private static readonly string FilePath = AppDataPaths.MigrateLegacyRootFile("demo-state.dat", AppDataPaths.DataDirectory);
+    private static readonly string FilePath = Common.Platform.AppDataPaths.MigrateLegacyRootFile("demo-state.dat", AppDataPaths.DataDirectory);
 
     public DateTime TrialStartUtc { get; init; }
     public required string MachineFingerprint { get; init; }

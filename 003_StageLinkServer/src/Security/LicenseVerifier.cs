@@ -75,7 +75,7 @@ internal static class LicenseVerifier
             rsa.ImportFromPem(PublicKeyPem.AsSpan());
             // The payload is hashed as UTF-8 bytes; signer and verifier must produce the exact
             // same string.
-            var bytes = Encoding.UTF8.GetBytes(license.CanonicalPayload);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(license.CanonicalPayload);
             var sig = Convert.FromBase64String(license.Signature);
             // RSA with SHA-256 and PKCS#1 v1.5 padding; the licence must be signed with the same
             // scheme.

@@ -31,7 +31,7 @@ internal static class MachineFingerprint
         var combined = string.Join("|", components);
         // Unreadable components are empty strings, so a machine with no readable WMI data still
         // gets a fixed hash, the same as any other such machine.
-        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(combined));
+        var hash = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(combined));
         // The hash is 32 bytes, which gives 64 uppercase hex characters.
         return Convert.ToHexString(hash);
     }

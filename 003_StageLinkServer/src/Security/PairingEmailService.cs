@@ -333,7 +333,7 @@ public sealed class PairingEmailService
         var current = _licenseManager.License;
         // Only these two modes permit sending; a license object alone is not enough.
         var usable = current is not null &&
-            (_licenseManager.Mode == LicenseMode.NoLicenseRequired ||
+            (_licenseManager.Mode == LicenseMode.Licensed ||
              _licenseManager.Mode == LicenseMode.LicensedWarning);
         // When the license is unusable this may hand out null; callers read it only when the
         // method returns true.

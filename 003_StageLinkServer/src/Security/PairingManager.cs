@@ -36,7 +36,7 @@ public sealed class PairingManager : IDisposable
             && Store.TryGetKey(hello.DeviceId, out var existing)
             && CryptographicOperations.FixedTimeEquals(existing, hello.Key))
         {
-            return new PairingResult(PairingStatus.Ok, null, "Reconnecte");
+            return new PairingResult(PairingStatus.Approved, null, "Reconnecte");
         }
 
         lock (_lock)
@@ -44,7 +44,7 @@ public sealed class PairingManager : IDisposable
             _pending[hello.DeviceId] = (hello.DeviceName, DateTime.UtcNow);
             EnsurePendingCodeLocked();
         }
-        return new PairingResult(PairingStatus.PendingApproval, null, "Code affiche sur l'ecran du mini-PC");
+        return new PairingResult(PairingStatus.NeedsCode, null, "Code affiche sur l'ecran du mini-PC");
     }
 
     public PairingResult HandleCodeSubmit(PairingCodeSubmit submit)
@@ -56,8 +56,8 @@ public sealed class PairingManager : IDisposable
             if (_pendingCode is null || DateTime.UtcNow >= _pendingCodeExpiresAt)
             {
                 return DateTime.UtcNow < _codeGenerationBlockedUntil
-                    ? new PairingResult(PairingStatus.Failed, null, "Trop d'essais incorrects, reessaie dans quelques instants")
-                    : new PairingResult(PairingStatus.Failed, null, "Code expire, relance la connexion");
+                    ? new PairingResult(PairingStatus.Denied, null, "Trop d'essais incorrects, reessaie dans quelques instants")
+                    : new PairingResult(PairingStatus.Denied, null, "Code expire, relance la connexion");
             }
 
             // Every wrong guess counts against the same code, whichever device sends it.
@@ -72,7 +72,7 @@ public sealed class PairingManager : IDisposable
                     _codeGenerationBlockedUntil = DateTime.UtcNow + BurnedCodeCooldown;
                     PendingCodeChanged?.Invoke(this, null);
                 }
-                return new PairingResult(PairingStatus.BadCode, null, "Code incorrect");
+                return new PairingResult(PairingStatus.InvalidCode, null, "Code incorrect");
             }
 
             var deviceName = _pending.TryGetValue(submit.DeviceId, out var p) ? p.DeviceName : "Appareil inconnu";
@@ -85,7 +85,7 @@ public sealed class PairingManager : IDisposable
 
             var auth = new AuthorizedDevice(submit.DeviceId, Convert.ToBase64String(key), deviceName, DateTime.UtcNow);
             DeviceAuthorized?.Invoke(this, auth);
-            return new PairingResult(PairingStatus.Ok, key, "Appairage reussi");
+            return new PairingResult(PairingStatus.Approved, key, "Appairage reussi");
         }
     }
 
