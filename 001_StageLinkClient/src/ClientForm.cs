@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using StageLink.Client.Audio;
+using StageLink.Client.Core;
 using StageLink.Client.Decoding;
 using StageLink.Client.Net;
 using StageLink.Client.Rendering;
@@ -690,10 +691,10 @@ namespace StageLink.Client
                     }
                     else
                     {
-                        _lblStatus.Text = status.Kind == ConnectionStatusKind.Idle
+                        _lblStatus.Text = status.Kind == ConnectionStatusKind.UserDisconnected
                             ? Loc.T("status.initial")
                             : Loc.F("status.value", FormatConnectionStatus(status));
-                        if (status.Kind is ConnectionStatusKind.Idle or ConnectionStatusKind.Connected)
+                        if (status.Kind is ConnectionStatusKind.UserDisconnected or ConnectionStatusKind.Connected)
                             _videoConnectionLostNotified = false;
                     }
                     _lblStatus.Visible = true;
@@ -708,14 +709,14 @@ namespace StageLink.Client
             {
                 switch (info.Type)
                 {
-                    case MessageType.AudioFormat:
+                    case MessageType.AudioFormatInfo:
                         var fmt = AudioFormatInfo.FromBytes(info.Payload);
                         var waveFormat = fmt.IsIeeeFloat
                             ? NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(fmt.SampleRate, fmt.Channels)
                             : new NAudio.Wave.WaveFormat(fmt.SampleRate, fmt.BitsPerSample, fmt.Channels);
                         _audioPlayback.Configure(waveFormat);
                         break;
-                    case MessageType.AudioChunk:
+                    case MessageType.AudioFrame:
                         _audioPlayback.AddChunk(info.Payload);
                         break;
                 }
@@ -743,10 +744,10 @@ namespace StageLink.Client
                     }
                     else
                     {
-                        _lblControlStatus.Text = status.Kind == ConnectionStatusKind.Idle
+                        _lblControlStatus.Text = status.Kind == ConnectionStatusKind.UserDisconnected
                             ? Loc.T("control.initial")
                             : Loc.F("control.value", FormatConnectionStatus(status));
-                        if (status.Kind is ConnectionStatusKind.Idle or ConnectionStatusKind.Connected)
+                        if (status.Kind is ConnectionStatusKind.UserDisconnected or ConnectionStatusKind.Connected)
                             _controlConnectionLostNotified = false;
                     }
                     _lblControlStatus.Visible = true;
@@ -1221,7 +1222,7 @@ namespace StageLink.Client
                     // slider.
                     SendCurrentSettings();
                     break;
-                case PairingStatus.CodeRequired:
+                case PairingStatus.NeedsCode:
                     _lblPairingStatus.Text = Loc.T("pairing.needsCode");
                     PromptForPairingCode();
                     break;
@@ -1539,10 +1540,10 @@ namespace StageLink.Client
             CursorKind.IBeam => Cursors.IBeam,
             CursorKind.Wait => Cursors.WaitCursor,
             CursorKind.Cross => Cursors.Cross,
-            CursorKind.SizeNWSE => Cursors.SizeNWSE,
-            CursorKind.SizeNESW => Cursors.SizeNESW,
-            CursorKind.SizeWE => Cursors.SizeWE,
-            CursorKind.SizeNS => Cursors.SizeNS,
+            CursorKind.SizeNwse => Cursors.SizeNWSE,
+            CursorKind.SizeNesw => Cursors.SizeNESW,
+            CursorKind.SizeWe => Cursors.SizeWE,
+            CursorKind.SizeNs => Cursors.SizeNS,
             CursorKind.SizeAll => Cursors.SizeAll,
             CursorKind.Hand => Cursors.Hand,
             CursorKind.No => Cursors.No,
@@ -1550,6 +1551,20 @@ namespace StageLink.Client
             CursorKind.Help => Cursors.Help,
             _ => Cursors.Default,
         };
+
+        /// <summary>
+        /// Left, right and middle reach the server; other buttons (X1, X2) are not sent.
+        /// </summary>
+        private static bool TryMapButton(MouseButtons button, out MouseButtonKind kind)
+        {
+            switch (button)
+            {
+                case MouseButtons.Left: kind = MouseButtonKind.Left; return true;
+                case MouseButtons.Right: kind = MouseButtonKind.Right; return true;
+                case MouseButtons.Middle: kind = MouseButtonKind.Middle; return true;
+                default: kind = default; return false;
+            }
+        }
 
         /// <summary>
         /// While the left button is held down for a drag, moves outside the video area are clamped
@@ -1739,9 +1754,9 @@ namespace StageLink.Client
             var error = status.ErrorCode switch
             {
                 FilePullErrorCode.RootNotConfigured => Loc.T("filetransfer.remotePullRootNotConfigured"),
-                FilePullErrorCode.InvalidToken => Loc.T("filetransfer.remotePullInvalidToken"),
-                FilePullErrorCode.PermissionDenied => Loc.T("filetransfer.remotePullPermissionDenied"),
-                FilePullErrorCode.NoFilesFound => Loc.T("filetransfer.remotePullNoFiles"),
+                FilePullErrorCode.InvalidOrExpiredToken => Loc.T("filetransfer.remotePullInvalidToken"),
+                FilePullErrorCode.SafPermissionDenied => Loc.T("filetransfer.remotePullPermissionDenied"),
+                FilePullErrorCode.NoFiles => Loc.T("filetransfer.remotePullNoFiles"),
                 FilePullErrorCode.TooManyFiles => Loc.T("filetransfer.remotePullTooManyFiles"),
                 _ => Loc.F("filetransfer.remotePullError", string.IsNullOrWhiteSpace(status.ErrorMessage) ? "-" : status.ErrorMessage),
             };
@@ -1802,20 +1817,20 @@ namespace StageLink.Client
             _lastSequence = info.Sequence;
             switch (info.Type)
             {
-                case MessageType.VideoFormat:
+                case MessageType.VideoFormatInfo:
                     HandleFormatInfo(info.Payload);
                     break;
-                case MessageType.H264Frame:
+                case MessageType.VideoFrameH264:
                     HandleH264Frame(info.Sequence, info.Payload);
                     break;
-                case MessageType.JpegFrame:
+                case MessageType.VideoFrameJpeg:
                     _logger.LogFrame(info.Sequence, "jpeg", info.Payload.Length, 0, 0);
                     HandleJpegFrame(info.Payload);
                     break;
-                // The ping payload starts with 8 bytes of UTC ticks in 100 ns units, so dividing
+                // The frame timestamp starts with 8 bytes of UTC ticks in 100 ns units, so dividing
                 // by 10,000 gives milliseconds. For example, a difference of 250,000 ticks is 25
                 // ms. This only means something if both machines' clocks agree.
-                case MessageType.Ping:
+                case MessageType.FrameTimestamp:
                     var ticks = BitConverter.ToInt64(info.Payload, 0);
                     _lastLatencyMs = (DateTime.UtcNow.Ticks - ticks) / 10_000.0;
                     break;

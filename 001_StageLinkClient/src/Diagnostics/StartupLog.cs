@@ -1,6 +1,5 @@
 using System.IO;
 using StageLink.Client.Core;
-using StageLink.Common.Diagnostics;
 using StageLink.Common.Platform;
 
 namespace StageLink.Client.Diagnostics;

@@ -130,7 +130,7 @@ public sealed class ControlClient : IDisposable
                     }
                     else if (type == MessageType.CursorShape && payload.Length >= 1)
                         CursorShapeReceived?.Invoke(this, (CursorKind)payload[0]);
-                    else if (type == MessageType.TextSync)
+                    else if (type == MessageType.ClipboardTextSync)
                         TextReceived?.Invoke(this, payload);
                     else if (type == MessageType.FilePickerCustomActive)
                         FilePickerCustomActiveReceived?.Invoke(this, EventArgs.Empty);
@@ -168,7 +168,7 @@ public sealed class ControlClient : IDisposable
                 // An error caused by Disconnect closing the socket is not reported as a loss.
                 if (_wantConnected)
                     StatusChanged?.Invoke(this, new ConnectionStatusEvent(
-                        ConnectionStatusKind.ConnectionLost, ErrorDetail: ex.Message));
+                        ConnectionStatusKind.ConnectionLost, ErrorMessage: ex.Message));
             }
             finally
             {
@@ -241,7 +241,7 @@ public sealed class ControlClient : IDisposable
     /// Synchronisation texte dans le sens client (poste) -> hote. Contenu brut en octets.
     public void SendTextSync(byte[] textBytes)
     {
-        Send(MessageType.TextSync, textBytes);
+        Send(MessageType.ClipboardTextSync, textBytes);
     }
 
     /// Demande la liste des fichiers du repertoire distant identifie par le jeton donne.

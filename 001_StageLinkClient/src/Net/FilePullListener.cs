@@ -24,6 +24,7 @@ internal sealed class FilePullListener : IDisposable
     /// 256 KiB, the same chunk size the sender uses.
     /// </summary>
     private const int BufferSize = 262144;
+    private const string TooLargeMessage = "Fichier trop volumineux (plus de 2 Go).";
     private readonly object _lifecycleLock = new();
     private readonly TcpListener _listener;
     private readonly Guid _deviceId;
@@ -37,10 +38,11 @@ internal sealed class FilePullListener : IDisposable
     private bool _disposed;
 
     /// Declenche avec le chemin du fichier recu, le chemin de son element de premier
-    /// niveau et le compte restant du lot, sur un thread en arriere-plan (pas l'UI).
-    /// En cas d'echec, le compte transmis par l'emetteur est reporte tel quel.
-    public event EventHandler<(string Path, string TopLevelPath, int BatchRemaining)>? FileReceived;
-    public event EventHandler<(string FileName, int BatchRemaining)>? FileReceiveFailed;
+    /// niveau (celui que le presse-papiers recoit) et le compte restant du lot, sur un
+    /// thread en arriere-plan (pas l'UI). En cas d'echec, la raison accompagne le nom, et
+    /// le compte transmis par l'emetteur est reporte tel quel.
+    public event EventHandler<(string Path, string ClipboardPath, int BatchRemaining)>? FileReceived;
+    public event EventHandler<(string FileName, string Message, int BatchRemaining)>? FileReceiveFailed;
 
     public FilePullListener(int port, Guid deviceId, byte[] key)
     {
@@ -151,8 +153,8 @@ internal sealed class FilePullListener : IDisposable
             {
                 StartupLog.Mark($"filePull: ECHEC - taille refusee ({offer.FileSize} octets)");
                 MessageFramer.WriteMessage(stream, MessageType.FileTransferResult, 0,
-                    new FileTransferResult(false, "Fichier trop volumineux (plus de 2 Go).").ToBytes());
-                FileReceiveFailed?.Invoke(this, (offer.FileName, offer.BatchRemaining));
+                    new FileTransferResult(false, TooLargeMessage).ToBytes());
+                FileReceiveFailed?.Invoke(this, (offer.FileName, TooLargeMessage, offer.BatchRemaining));
                 return;
             }
 
@@ -173,7 +175,7 @@ internal sealed class FilePullListener : IDisposable
                         new FileTransferResult(false, ex.Message).ToBytes());
                 }
                 catch { }
-                FileReceiveFailed?.Invoke(this, (offer.FileName, offer.BatchRemaining));
+                FileReceiveFailed?.Invoke(this, (offer.FileName, ex.Message, offer.BatchRemaining));
                 return;
             }
 
@@ -187,7 +189,7 @@ internal sealed class FilePullListener : IDisposable
             StartupLog.Mark("filePull: EXCEPTION pendant le transfert - " + ex.Message);
             Console.WriteLine($"[StageLinkPicker] FilePullListener: EXCEPTION globale - {ex.GetType().Name} - {ex.Message}");
             if (offerName is not null)
-                FileReceiveFailed?.Invoke(this, (offerName, offerBatchRemaining));
+                FileReceiveFailed?.Invoke(this, (offerName, ex.Message, offerBatchRemaining));
         }
         finally
         {
@@ -213,7 +215,7 @@ internal sealed class FilePullListener : IDisposable
         // An offer with no usable segment is saved as "fichier".
         var leaf = segments.Length > 0 ? segments[^1] : "fichier";
         foreach (var c in Path.GetInvalidFileNameChars()) leaf = leaf.Replace(c, '_');
-        var dirs = (segments.Length > 1 ? segments[..^1] : [])
+        var dirs = (segments.Length > 1 ? segments.AsSpan()[..^1].ToArray() : [])
             .Select(s =>
             {
                 var cleaned = s;
