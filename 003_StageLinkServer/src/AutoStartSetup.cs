@@ -23,7 +23,7 @@ static class AutoStartSetup
                 return;
             // The path is quoted so a path containing spaces stays one argument.
             string command = args != null ? $"\"{exePath}\" {args}" : $"\"{exePath}\"";
-            using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: true);
+            using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath);
             key?.SetValue(ValueName, command);
         }
         catch { }
@@ -37,7 +37,7 @@ static class AutoStartSetup
         if (!string.IsNullOrEmpty(stub) && File.Exists(stub))
             return (stub, "--role host");
 
-        return (Environment.ProcessPath, null);
+        return (System.Reflection.Assembly.GetEntryAssembly()?.Location, null);
     }
 
     public static void Disable()

@@ -461,7 +461,7 @@ public sealed class ServerForm : Form
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             try
             {
-                var exe = Environment.ProcessPath;
+                var exe = System.Reflection.Assembly.GetEntryAssembly()?.Location;
                 if (exe is not null) Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
             }
             catch { }

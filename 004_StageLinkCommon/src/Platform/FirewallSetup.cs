@@ -20,7 +20,7 @@ public static class FirewallSetup
             return;
         try
         {
-            var exe = Environment.ProcessPath;
+            var exe = System.Reflection.Assembly.GetEntryAssembly()?.Location;
             if (exe is not null)
             {
                 // Quotes are stripped so the name cannot end the quoted name= argument early.
