@@ -625,7 +625,7 @@ namespace StageLink.Client
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     // Relance l'application pour que la nouvelle langue prenne effet, puis ferme.
-                    try { var p = Environment.ProcessPath; if (p != null) Process.Start(new ProcessStartInfo(p) { UseShellExecute = true }); } catch { }
+                    try { var p = System.Reflection.Assembly.GetEntryAssembly()?.Location; if (p != null) Process.Start(new ProcessStartInfo(p) { UseShellExecute = true }); } catch { }
                     Application.Exit();
                 }
             };
