@@ -146,6 +146,58 @@ public class ClientFormTests
         }
     }
 
+    [Fact]
+    public void AfterApprovalFilesFromTheHostReachTheClipboardAndCtrlVSendsThemBack()
+    {
+        var port = Sandbox.FreePort(following: 4);
+        var key = Enumerable.Range(0, 32).Select(i => (byte)(255 - i)).ToArray();
+        // The Host's video and audio ports accept and stay quiet; its file receiver is played by
+        // the Control's own receiver, which speaks the same exchange.
+        var video = new TcpListener(IPAddress.Loopback, port);
+        var audio = new TcpListener(IPAddress.Loopback, port + 4);
+        video.Start();
+        audio.Start();
+        FilePullListener? hostReceiver = null;
+        try
+        {
+            WithWindow(new ClientSettings(), form =>
+            {
+                var identity = form.Field<Security.DeviceIdentity>("_identity");
+                hostReceiver = new FilePullListener(port + 2, identity.DeviceId, key);
+                var sentBack = new System.Collections.Concurrent.BlockingCollection<string>();
+                hostReceiver.FileReceived += (_, info) => sentBack.Add(info.Path);
+                hostReceiver.Start();
+                form.Field<TextBox>("_txtHost").Text = "127.0.0.1";
+                form.Field<TextBox>("_txtPort").Text = port.ToString();
+                form.SetField("_pendingServerKey", "127.0.0.1:" + port);
+
+                form.Call("OnPairingResult", new PairingResult(PairingStatus.Approved, key, ""));
+                Assert.True(Security.PairedServersStore.Load().TryGetKey("127.0.0.1:" + port, out var kept));
+                Assert.Equal(key, kept);
+
+                var file = Path.Combine(Sandbox.Root, "from-host-" + Guid.NewGuid().ToString("N") + ".txt");
+                File.WriteAllText(file, "hello from the host");
+                var push = FileTransferClient.SendFileAsync("127.0.0.1", port + 3, identity.DeviceId, key, file, null);
+                Sandbox.PumpUntil(() => push.IsCompleted && Clipboard.ContainsFileDropList());
+                Assert.True(push.Result.Ok);
+                var pasted = Clipboard.GetFileDropList().Cast<string>().Single();
+                Assert.Equal("hello from the host", File.ReadAllText(pasted));
+
+                form.ActiveControl = null;
+                form.Call("OnKeyDown", new KeyEventArgs(Keys.Control | Keys.V));
+                string? back = null;
+                Sandbox.PumpUntil(() => sentBack.TryTake(out back));
+                Assert.Equal("hello from the host", File.ReadAllText(back!));
+            });
+        }
+        finally
+        {
+            hostReceiver?.Dispose();
+            video.Stop();
+            audio.Stop();
+        }
+    }
+
     private static byte[] ReadShared(string path)
     {
         using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);

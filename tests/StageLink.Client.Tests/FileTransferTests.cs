@@ -69,15 +69,23 @@ public sealed class FileTransferTests : IDisposable
         Assert.NotEqual(Path.GetDirectoryName(a.ClipboardPath), Path.GetDirectoryName(c.Path));
     }
 
+    /// <summary>Opens a raw connection that authenticates with <paramref name="key"/> and makes the offer.</summary>
+    private TcpClient Offer(byte[] key, FileTransferOffer offer)
+    {
+        var client = new TcpClient();
+        client.Connect(IPAddress.Loopback, _port);
+        client.ReceiveTimeout = Sandbox.TimeoutMs;
+        var stream = client.GetStream();
+        stream.Write(MessageType.FileTransferAuth, new FileTransferAuth(_id, key).ToBytes());
+        stream.Write(MessageType.FileTransferOffer, offer.ToBytes());
+        return client;
+    }
+
     [Fact]
     public void AWrongKeyIsClosedWithoutAnswerOrFile()
     {
-        using var client = new TcpClient();
-        client.Connect(IPAddress.Loopback, _port);
+        using var client = Offer(new byte[32], new FileTransferOffer("x.txt", 1, 0));
         var stream = client.GetStream();
-        stream.ReadTimeout = Sandbox.TimeoutMs;
-        stream.Write(MessageType.FileTransferAuth, new FileTransferAuth(_id, new byte[32]).ToBytes());
-        stream.Write(MessageType.FileTransferOffer, new FileTransferOffer("x.txt", 1, 0).ToBytes());
 
         Assert.False(MessageFramer.TryReadMessage(stream, out _, out _, out _));
         Assert.Empty(_received);
@@ -87,12 +95,8 @@ public sealed class FileTransferTests : IDisposable
     [Fact]
     public void AnOfferOverTwoGigabytesIsRefusedBeforeAnyByte()
     {
-        using var client = new TcpClient();
-        client.Connect(IPAddress.Loopback, _port);
+        using var client = Offer(_key, new FileTransferOffer("huge.bin", 3L << 30, 2));
         var stream = client.GetStream();
-        stream.ReadTimeout = Sandbox.TimeoutMs;
-        stream.Write(MessageType.FileTransferAuth, new FileTransferAuth(_id, _key).ToBytes());
-        stream.Write(MessageType.FileTransferOffer, new FileTransferOffer("huge.bin", 3L << 30, 2).ToBytes());
 
         var (type, payload) = stream.Read();
         var result = FileTransferResult.FromBytes(payload);
