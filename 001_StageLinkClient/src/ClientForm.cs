@@ -39,6 +39,7 @@ namespace StageLink.Client
         private readonly Button _btnConnect = new() { Text = Loc.T("btn.connect"), AutoSize = true };
         private readonly Button _btnDisconnect = new() { Text = Loc.T("btn.disconnect"), AutoSize = true, Enabled = false };
         private readonly Button _btnDisconnectOverlay = new() { Text = Loc.T("btn.disconnect"), AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+        private readonly Button _btnBrowseOverlay = new() { Text = Loc.T("btn.browse"), AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
         private readonly Panel _connectedTopBar = new() { Dock = DockStyle.Top, Height = 36, Visible = false };
         private readonly CheckBox _chkMuted = new() { Text = Loc.T("chk.muted"), AutoSize = true, Padding = new Padding(8, 4, 0, 0) };
         private readonly Label _lblStep1 = new()
@@ -504,6 +505,7 @@ namespace StageLink.Client
             Theme.StyleSecondaryButton(_btnDisconnect);
             Theme.StyleSecondaryButton(_btnToggleDiagnostics);
             Theme.StyleSecondaryButton(_btnDisconnectOverlay);
+            Theme.StyleSecondaryButton(_btnBrowseOverlay);
             Theme.StyleSecondaryButton(cancelButton);
             // Texte fixe centre: on leve les contraintes qui tirent a gauche dans le FlowLayoutPanel.
             var centeredFixedControls = new Control[] { _lblWifiHint, _chkTooltips, _btnToggleDiagnostics };
@@ -544,8 +546,8 @@ namespace StageLink.Client
                 var g = e.Graphics;
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 var font = _connectedTopBar.Font;
-                // Rien n'est dessine au-dela du bouton "Deconnecter" de la barre.
-                int disconnectLeft = _btnDisconnectOverlay.Left - 10;
+                // Rien n'est dessine au-dela des boutons de la barre.
+                int disconnectLeft = _btnBrowseOverlay.Left - 10;
                 // Below 40 px the bar is too narrow to draw anything; each later element is also
                 // drawn only if it fits before the button.
                 if (disconnectLeft < 40) return; // trop etroit pour rendre logo + statut + valeur
@@ -574,6 +576,7 @@ namespace StageLink.Client
             };
             _btnDisconnectOverlay.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             _connectedTopBar.Controls.Add(_btnDisconnectOverlay);
+            _connectedTopBar.Controls.Add(_btnBrowseOverlay);
             Controls.Add(_connectedTopBar);
             // Moved to the end of the collection so that, when it is shown, it docks above every
             // other top-docked panel.
@@ -583,6 +586,7 @@ namespace StageLink.Client
             // the button against the edge as the window resizes.
             _btnDisconnectOverlay.Location = new Point(_connectedTopBar.ClientSize.Width - _btnDisconnectOverlay.Width - 12,
                 Math.Max(0, (_connectedTopBar.Height - _btnDisconnectOverlay.Height) / 2));
+            _btnBrowseOverlay.Location = new Point(_btnDisconnectOverlay.Left - _btnBrowseOverlay.Width - 8, _btnDisconnectOverlay.Top);
 
             // Language picker: the language code is the storage key; "auto" is represented by a
             // null Value. Changing it requires a restart, the UI text is not reloaded live.
@@ -599,6 +603,7 @@ namespace StageLink.Client
             _toolTip.SetToolTip(_txtPort, Loc.T("tt.port"));
             _toolTip.SetToolTip(_btnConnect, Loc.T("tt.connect"));
             _toolTip.SetToolTip(_btnDisconnect, Loc.T("tt.disconnect"));
+            _toolTip.SetToolTip(_btnBrowseOverlay, Loc.T("tt.browse"));
             _toolTip.SetToolTip(_trkQuality, Loc.T("tt.quality"));
             _toolTip.SetToolTip(_btnToggleDiagnostics, Loc.T("tt.diagnostic"));
             _toolTip.SetToolTip(_cmbLanguage, Loc.T("tt.language"));
@@ -633,6 +638,7 @@ namespace StageLink.Client
             _btnConnect.Click += (_, _) => DoConnect();
             _btnDisconnect.Click += (_, _) => DisconnectByUser();
             _btnDisconnectOverlay.Click += (_, _) => DisconnectByUser();
+            _btnBrowseOverlay.Click += (_, _) => OpenRemoteFileBrowser();
             cancelButton.Click += (_, _) => DisconnectByUser();
             // Escape disconnects only while a session exists, which is tracked by the Disconnect
             // button's enabled state. Otherwise Escape falls through to the forwarding handler
