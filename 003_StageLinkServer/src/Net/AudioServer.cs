@@ -96,6 +96,8 @@ public sealed class AudioServer : IDisposable
             _client = null;
             _deviceId = null;
         }
+        // On Linux only a shutdown wakes a read blocked on the socket and ends the connection.
+        try { client.Client.Shutdown(SocketShutdown.Both); } catch { }
         client.Dispose();
         ClientDisconnected?.Invoke(this, EventArgs.Empty);
     }

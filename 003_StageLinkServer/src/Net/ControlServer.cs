@@ -160,6 +160,8 @@ public sealed class ControlServer : IDisposable
         // then raises ClientDisconnected.
         if (_activeClients.TryRemove(deviceId, out var client))
         {
+            // On Linux only a shutdown wakes a read blocked on the socket and ends the connection.
+            try { client.Client.Shutdown(SocketShutdown.Both); } catch { }
             client.Dispose();
         }
     }

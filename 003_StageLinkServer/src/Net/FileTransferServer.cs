@@ -170,14 +170,17 @@ public sealed class FileTransferServer : IDisposable
 
                 StartupLog.Mark($"filetransfer: reception terminee avec succes - {tempPath} ({offer.FileSize} octets, {offer.BatchRemaining} en attente derriere)");
 
-                // Sent only after the file is fully written and closed, so an Ack means the bytes
-                // are on disk.
-                MessageFramer.WriteMessage(stream, MessageType.FileTransferResult, 0, new FileTransferResult(true, "").ToBytes());
-
                 string md5;
                 using (var saved = File.OpenRead(savePath)) using (var hash = System.Security.Cryptography.MD5.Create())
                     md5 = Convert.ToHexString(hash.ComputeHash(saved)).ToLowerInvariant();
+
+                // Announced before the Ack: the Control sends the batch's next file only once it has
+                // the Ack, so the files reach the paste in their order.
                 FilePasteRequested?.Invoke(this, (tempPath, $"{Path.GetFileName(offer.FileName)} ({deviceName})", offer.FileSize, md5, offer.BatchRemaining));
+
+                // Sent only after the file is fully written and closed, so an Ack means the bytes
+                // are on disk.
+                MessageFramer.WriteMessage(stream, MessageType.FileTransferResult, 0, new FileTransferResult(true, "").ToBytes());
                 return;
             }
             catch (Exception ex)

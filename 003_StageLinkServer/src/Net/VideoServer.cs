@@ -177,6 +177,8 @@ public sealed class VideoServer : IDisposable
                 return;
             }
 
+            // On Linux only a shutdown wakes a read blocked on the socket and ends the connection.
+            try { _client?.Client.Shutdown(SocketShutdown.Both); } catch { }
             _client?.Dispose();
             _client = null;
             _stream = null;
