@@ -523,6 +523,12 @@ public sealed class ServerForm : Form
             UpdateConnectionSummary();
         }));
 
+        _controlServer.ClientDisconnected += (_, _) => BeginInvoke(new Action(() =>
+        {
+            _controlConnected = false;
+            UpdateConnectionSummary();
+        }));
+
         // No BeginInvoke here, so the encoder settings change on the thread that raised the
         // control event.
         _controlServer.SettingsChanged += (_, s) => _service.UpdateSettings(s.Fps, s.BitrateBps);
