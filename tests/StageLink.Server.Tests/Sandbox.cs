@@ -23,6 +23,10 @@ internal static class Sandbox
     internal static void Init()
     {
         Directory.CreateDirectory(Root);
+        AppDomain.CurrentDomain.DomainUnload += (_, _) =>
+        {
+            try { Directory.Delete(Root, recursive: true); } catch { }
+        };
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("STAGELINK_INPUT_LOG", InputLog);
         // The Host reads each connection on a pool thread; the tests open many in one process.
