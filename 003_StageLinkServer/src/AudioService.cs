@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using StageLink.Common.Log;
 using StageLink.Common.Protocol;
 using StageLink.Server.Audio;
 using StageLink.Server.Net;
