@@ -1,7 +1,10 @@
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
+using System.Reflection;
+using StageLink.Client;
 using StageLink.Client.Net;
 using StageLink.Common.Protocol;
+using StageLink.Server;
 using StageLink.Server.Net;
 using StageLink.Server.Security;
 
@@ -27,12 +30,16 @@ public sealed class ClipboardTests : IDisposable
 
     public ClipboardTests()
     {
-        var (port, pullPort) = (Sandbox.FreePort(), Sandbox.FreePort());
+        var port = Sandbox.FreePort();
+        // The file ports as the two windows set them: the Host pushes to its FilePullClientPort, the
+        // Control listens on the Host's video port plus its FilePullPortOffset.
+        static int Const(Type type, string name) => (int)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var pushPort = Const(typeof(ServerForm), "FilePullClientPort");
         var id = Guid.NewGuid();
         var key = Enumerable.Range(0, 32).Select(i => (byte)(i + 100)).ToArray();
         _pairing.Store.Authorize(id, key, "régie");
         _server = new ControlServer(port, _pairing);
-        _sender = _desk.Run(() => new ClipboardPushSender(_server, _pairing.Store, pullPort));
+        _sender = _desk.Run(() => new ClipboardPushSender(_server, _pairing.Store, pushPort));
         _server.ClipboardTextReceived += (_, payload) =>
         {
             _desk.Run(() =>
@@ -46,7 +53,7 @@ public sealed class ClipboardTests : IDisposable
         _server.Start();
         _desk.Run(_sender.Start);
 
-        _pull = new FilePullListener(pullPort, id, key);
+        _pull = new FilePullListener(Const(typeof(ServerForm), "VideoPort") + Const(typeof(ClientForm), "FilePullPortOffset"), id, key);
         _pull.FileReceived += (_, info) => _files.Add(info);
         _pull.Start();
         var approved = new ManualResetEventSlim();

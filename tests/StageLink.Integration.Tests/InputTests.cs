@@ -43,7 +43,7 @@ public sealed class InputTests
         Assert.Equal(expected.Length, lines.Length);
         Assert.All(expected.Zip(lines, (e, line) => (e, line)), pair => Assert.StartsWith(pair.e, pair.line));
         // The pointer moved to the middle of the Host's screen, and the right click happened there.
-        Assert.Contains(Sandbox.InputLines(), l => l.StartsWith("mouse flags=0x8001 ") && l.EndsWith(lines[0].Substring(lines[0].IndexOf(" dx="))));
         Programs.AtScreenCentre(lines[0]);
+        Assert.Contains("mouse flags=0x8001" + lines[0].Substring(lines[0].IndexOf(" dx=")), Sandbox.InputLines());
     }
 }
