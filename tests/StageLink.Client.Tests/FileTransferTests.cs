@@ -87,7 +87,11 @@ public sealed class FileTransferTests : IDisposable
         using var client = Offer(new byte[32], new FileTransferOffer("x.txt", 1, 0));
         var stream = client.GetStream();
 
-        Assert.False(MessageFramer.TryReadMessage(stream, out _, out _, out _));
+        bool answered;
+        // The listener closes with the offer unread, so the close may arrive as a reset.
+        try { answered = MessageFramer.TryReadMessage(stream, out _, out _, out _); }
+        catch (IOException) { answered = false; }
+        Assert.False(answered);
         Assert.Empty(_received);
         Assert.Empty(_failed);
     }
