@@ -84,12 +84,14 @@ public sealed class FileTransferTests : IDisposable
     [Fact]
     public void AWrongKeyIsClosedWithoutAnswerOrFile()
     {
-        using var client = Offer(new byte[32], new FileTransferOffer("x.txt", 1, 0));
-        var stream = client.GetStream();
-
         bool answered;
-        // The listener closes with the offer unread, so the close may arrive as a reset.
-        try { answered = MessageFramer.TryReadMessage(stream, out _, out _, out _); }
+        // The listener closes after the auth, with the offer unread, so sending the offer or
+        // reading the answer may meet a reset.
+        try
+        {
+            using var client = Offer(new byte[32], new FileTransferOffer("x.txt", 1, 0));
+            answered = MessageFramer.TryReadMessage(client.GetStream(), out _, out _, out _);
+        }
         catch (IOException) { answered = false; }
         Assert.False(answered);
         Assert.Empty(_received);

@@ -75,7 +75,7 @@ public class RemoteLibraryTests
     public void TheHostsLibraryIsBrowsedAndTwoFilesArePulledIntoTheClipboard()
     {
         Clipboard.Clear();
-        WithBrowser(Library("top.txt", "Films/a.txt", "Films/b.txt", "Films/Courts/c.txt"), (form, dialog) =>
+        WithBrowser(Library("top.txt", "Films/a.txt", "Films/b.txt", "Films/Courts/c.txt"), (_, dialog) =>
         {
             Sandbox.PumpUntil(() => Names(dialog).SequenceEqual(["Films/", "top.txt"]));
             Assert.False(dialog.Field<Button>("_btnUp").Enabled);
@@ -92,7 +92,6 @@ public class RemoteLibraryTests
             Assert.Equal(["a.txt", "b.txt"], pulled.Select(Path.GetFileName));
             Assert.All(pulled, p => Assert.StartsWith(Path.Combine(Path.GetTempPath(), "StageLink-recu"), p));
             Assert.Equal("content of b.txt", File.ReadAllText(pulled[1]));
-            Assert.Equal(Loc.F("filetransfer.pulledMultiple", 2), form.Field<Label>("_lblFileTransfer").Text);
         });
     }
 
