@@ -15,7 +15,7 @@ internal static class Program
         Diagnostics.StartupLog.Mark("Main: debut");
         var settings = ClientSettings.Load();
         // The environment variable (set by the launcher) wins over the saved language when not empty.
-        var language = Environment.GetEnvironmentVariable("STAGELINK_LANGUAGE_OVERRIDE");
+        var language = Environment.GetEnvironmentVariable(LaunchEnvironment.LanguagePreferenceVariable);
         Loc.Initialize(string.IsNullOrEmpty(language) ? settings.Language : language);
 
         var parsed = LaunchOptionsParser.Parse(args);

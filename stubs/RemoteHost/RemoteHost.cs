@@ -28,7 +28,7 @@ public sealed class RemoteHost : IDisposable
     private readonly TcpListener _controlListener;
     private readonly TcpListener _videoListener;
     // Tokens handed out, both ways; the root's token is "".
-    private readonly Dictionary<string, string> _pathByToken = new() { [""] = "" };
+    private readonly Dictionary<string, string> _pathByToken = new();
     private readonly Dictionary<string, string> _tokenByPath = new();
     private readonly object _sendLock = new();
     private NetworkStream? _control;

@@ -62,7 +62,7 @@ internal static class InputInjector
     [DllImport("user32.dll", SetLastError = true)]
     private static extern uint SendInput(uint count, Input[] inputs, int size);
 
-    public static void MoveTo(float normX, float normY) => SendMouse(MouseMove | MouseAbsolute, normX, normY, 0);
+    public static void MoveTo(float normX, float normY) => SendMouse(MouseMove | MouseAbsolute, normX, normY);
 
     /// <summary>The pointer moves to the given position with the press or release, in one event.</summary>
     public static void MouseButton(MouseButtonKind button, bool isDown, float normX, float normY)
@@ -73,7 +73,7 @@ internal static class InputInjector
             MouseButtonKind.Middle => isDown ? MouseMiddleDown : MouseMiddleUp,
             _ => isDown ? MouseLeftDown : MouseLeftUp,
         };
-        SendMouse(MouseMove | MouseAbsolute | flag, normX, normY, 0);
+        SendMouse(MouseMove | MouseAbsolute | flag, normX, normY);
     }
 
     /// <summary>One notch is 120, positive away from the user.</summary>
@@ -95,11 +95,11 @@ internal static class InputInjector
     private static Input KeyEvent(ushort virtualKey, ushort scan, uint flags)
         => new() { Type = InputKeyboard, Data = new InputUnion { Keyboard = new KeyboardInput { VirtualKey = virtualKey, Scan = scan, Flags = flags } } };
 
-    private static void SendMouse(uint flags, float normX, float normY, uint data)
+    private static void SendMouse(uint flags, float normX, float normY)
         => Send(new Input
         {
             Type = InputMouse,
-            Data = new InputUnion { Mouse = new MouseInput { Dx = ToAbsolute(normX), Dy = ToAbsolute(normY), MouseData = data, Flags = flags } },
+            Data = new InputUnion { Mouse = new MouseInput { Dx = ToAbsolute(normX), Dy = ToAbsolute(normY), Flags = flags } },
         });
 
     private static int ToAbsolute(float norm) => (int)Math.Round(Math.Clamp(norm, 0f, 1f) * 65535);
