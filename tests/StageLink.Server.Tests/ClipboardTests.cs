@@ -92,6 +92,13 @@ public sealed class ClipboardTests : IDisposable
             () => _received.TryTake(out var m, 100) && m.Type == MessageType.ClipboardTextSync ? System.Text.Encoding.UTF8.GetString(m.Payload) : null);
         Assert.StartsWith("copié sur l'hôte ", sent);
         Assert.DoesNotContain(_received.ToArray(), m => m.Type == MessageType.ClipboardTextSync && System.Text.Encoding.UTF8.GetString(m.Payload) == fromControl);
+
+        // Once the Control's text has come back (swallowed), the same text copied on the Host
+        // later is the Host's own copy: it is sent.
+        var again = CopyUntil(
+            attempt => Clipboard.SetText(attempt % 2 == 0 ? fromControl : "copié sur l'hôte"),
+            () => _received.TryTake(out var m, 100) && m.Type == MessageType.ClipboardTextSync && System.Text.Encoding.UTF8.GetString(m.Payload) == fromControl ? fromControl : null);
+        Assert.Equal(fromControl, again);
     }
 
     [Fact]

@@ -47,7 +47,7 @@ public sealed class ClipboardPushSender : IDisposable
     /// <summary>Files waiting to be pushed (the one being pushed not included).</summary>
     public int QueueCount { get { lock (_queueLock) return _queue.Count; } }
 
-    /// <summary>Text that came from the Control: seeing it on the clipboard sends nothing back.</summary>
+    /// <summary>Text that came from the Control: seeing it next on the clipboard sends nothing back.</summary>
     public void NoteRemoteText(string text) => _remoteText = text;
 
     public void Start()
@@ -74,7 +74,9 @@ public sealed class ClipboardPushSender : IDisposable
                 _lastFiles = null;
                 if (text == _lastText) return;
                 _lastText = text;
-                if (_seenOnce && text != _remoteText) _ = Task.Run(() => SendText(text));
+                // The text the Control just sent comes back here once: it is swallowed, not echoed.
+                if (text == _remoteText) _remoteText = null;
+                else if (_seenOnce) _ = Task.Run(() => SendText(text));
             }
         }
         catch
