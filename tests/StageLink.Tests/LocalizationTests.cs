@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using StageLink.Common.Localization;
 
 namespace StageLink.Tests;
@@ -29,6 +31,25 @@ public sealed class LocalizationTests : IDisposable
     {
         Assert.Equal("A fr", Translator.Load(_dir, Language.De).T("a"));
         Assert.Equal("a", Translator.Load(Path.Combine(_dir, "nowhere"), Language.En).T("a"));
+    }
+
+    [Fact]
+    public void EveryShippedLanguageHasEachFrenchKeyWithItsPlaceholders()
+    {
+        static Dictionary<string, string> Read(Language lang) => JsonSerializer.Deserialize<Dictionary<string, string>>(
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "i18n", LanguageInfo.Code(lang) + ".json")))!;
+        static string Placeholders(string text) => string.Join(",", Regex.Matches(text, @"\{\d+\}").Cast<Match>().Select(m => m.Value).Distinct().OrderBy(p => p));
+        var french = Read(Language.Fr);
+        foreach (var lang in LanguageInfo.All)
+        {
+            var strings = Read(lang);
+            var translator = Translator.Load(AppContext.BaseDirectory, lang);
+            foreach (var (key, text) in french)
+            {
+                Assert.True(strings.TryGetValue(key, out var value) && value.Trim().Length > 0, $"{LanguageInfo.Code(lang)}: {key}");
+                Assert.Equal((key, Placeholders(text), value), (key, Placeholders(value!), translator.T(key)));
+            }
+        }
     }
 
     [Theory]
