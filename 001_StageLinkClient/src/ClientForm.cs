@@ -1399,6 +1399,8 @@ namespace StageLink.Client
             finally
             {
                 _processingOutgoingQueue = false;
+                // Files skipped after a disconnect never clear the wait cursor themselves.
+                System.Windows.Forms.Application.UseWaitCursor = false;
             }
         }
 

@@ -82,6 +82,19 @@ public sealed class FileTransferTests : IDisposable
     }
 
     [Fact]
+    public void AFileCutOffMidBatchIsReceivedWhenSentAgain()
+    {
+        using (var cut = Offer(_key, new FileTransferOffer("film.mov", 10, 1)))
+        {
+            cut.GetStream().Write([1, 2, 3, 4], 0, 4);
+        }
+        Assert.Equal("film.mov", Next(_failed).FileName);
+
+        Assert.Equal((true, ""), Send(SourceFile("film.mov", "0123456789"), "film.mov", 0));
+        Assert.Equal("0123456789", File.ReadAllText(Next(_received).Path));
+    }
+
+    [Fact]
     public void AWrongKeyIsClosedWithoutAnswerOrFile()
     {
         bool answered;

@@ -1,12 +1,16 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Runtime.InteropServices;
 using StageLink.Client.Net;
+using StageLink.Client.Rendering;
 using StageLink.Client.Security;
 using StageLink.Common.Protocol;
+using Vortice.Direct3D11;
+using Vortice.DXGI;
 
 namespace StageLink.Client.Tests;
 
-/// <summary>The rules the Control's jobs rest on: quality levels, kept keys, the video channel's reconnection.</summary>
+/// <summary>The rules the Control's jobs rest on: quality levels, kept keys, the video and sound channels' connections, the picture's texture.</summary>
 public class RulesTests
 {
     [Fact]
@@ -41,6 +45,60 @@ public class RulesTests
         Assert.Equal(Key(3), first);
         Assert.Equal(Key(2), second);
         Assert.False(reloaded.TryGetKey("10.0.0.6:8765", out _));
+
+        // A Control started while the file was held elsewhere keeps the earlier keys when it pairs.
+        PairedServersStore unread;
+        using (new FileStream(Path.Combine(AppDataPaths.DataDirectory, "stagelink-paired-servers.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            unread = PairedServersStore.Load();
+        unread.Save("10.0.0.6:8765", Key(4));
+        reloaded = PairedServersStore.Load();
+        Assert.True(reloaded.TryGetKey("10.0.0.5:9765", out second));
+        Assert.Equal(Key(2), second);
+        Assert.True(reloaded.TryGetKey("10.0.0.6:8765", out var third));
+        Assert.Equal(Key(4), third);
+    }
+
+    [Fact]
+    public void TheSoundChannelClosesItsConnectionWhenDisposed()
+    {
+        var host = new TcpListener(IPAddress.Loopback, Sandbox.FreePort());
+        host.Start();
+        try
+        {
+            var client = new AudioClient();
+            client.Connect("127.0.0.1", ((IPEndPoint)host.LocalEndpoint).Port, Guid.NewGuid(), new byte[32]);
+            using var peer = host.Accept();
+            Assert.Equal(MessageType.AudioAuth, peer.GetStream().Read().Type);
+
+            client.Dispose();
+            Assert.Equal(0, peer.GetStream().Read(new byte[1], 0, 1));
+        }
+        finally
+        {
+            host.Stop();
+        }
+    }
+
+    [Fact]
+    public void ABgraFrameAfterALargerGpuFrameGetsATextureOfItsOwnSize()
+    {
+        using var presenter = new D3D11Presenter();
+        presenter.Initialize(IntPtr.Zero, 8, 8);
+        var pixels = Marshal.AllocHGlobal(4 * 4 * 4);
+        try
+        {
+            presenter.UpdateFrame(pixels, 2, 2, 16);
+            var small = presenter.Field<ID3D11Texture2D>("_frameTexture");
+            var decoded = presenter.Field<ID3D11Device>("_device").CreateTexture2D(Format.R8_UNorm, 4, 4);
+            presenter.UpdateFrameFromNv12Texture(decoded, 0, 4, 4);
+
+            presenter.UpdateFrame(pixels, 4, 4, 16);
+            Assert.NotSame(small, presenter.Field<ID3D11Texture2D>("_frameTexture"));
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(pixels);
+        }
     }
 
     [Fact]

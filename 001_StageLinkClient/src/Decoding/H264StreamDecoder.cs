@@ -91,9 +91,10 @@ public sealed class H264StreamDecoder : IDisposable
 
         foreach (var activate in activators)
         {
+            IMFTransform? transform = null;
             try
             {
-                var transform = activate.ActivateObject<IMFTransform>();
+                transform = activate.ActivateObject<IMFTransform>();
                 ConfigureTypes(transform, width, height);
 
                 // LowLatencyMode doit etre applique avant MFT_MESSAGE_NOTIFY_BEGIN_STREAMING
@@ -125,7 +126,9 @@ public sealed class H264StreamDecoder : IDisposable
             }
             catch
             {
-                // A decoder that failed setup is shut down before the next candidate is tried.
+                // A decoder that failed setup is released and shut down before the next candidate
+                // is tried.
+                transform?.Dispose();
                 try { activate.ShutdownObject(); } catch { }
                 activate.Dispose();
                 continue;

@@ -135,8 +135,8 @@ public sealed class AudioClient : IDisposable
 
   public void Dispose()
   {
-    _wantConnected = false;
-    _cts?.Cancel();
+    // Disconnect also closes the live socket, which unblocks the read in ReceiveLoop.
+    Disconnect();
     _cts?.Dispose();
   }
 }

@@ -173,12 +173,16 @@ public sealed class ControlClient : IDisposable
             finally
             {
                 // The local client is disposed even if ConnectAsync failed before it was
-                // published.
+                // published; the fields are cleared only if they still hold it, so a newer
+                // connection is never dropped.
                 lock (_sendLock)
                 {
                     client?.Dispose();
-                    _client = null;
-                    _stream = null;
+                    if (ReferenceEquals(_client, client))
+                    {
+                        _client = null;
+                        _stream = null;
+                    }
                 }
             }
 

@@ -24,6 +24,10 @@ internal sealed class FilePullListener : IDisposable
     /// 256 KiB, the same chunk size the sender uses.
     /// </summary>
     private const int BufferSize = 262144;
+    /// <summary>
+    /// 30 s, as on the Host's receiver: a peer that stops sending without closing ends the transfer.
+    /// </summary>
+    private const int ReceiveTimeoutMs = 30_000;
     private const string TooLargeMessage = "Fichier trop volumineux (plus de 2 Go).";
     private readonly object _lifecycleLock = new();
     private readonly TcpListener _listener;
@@ -103,6 +107,7 @@ internal sealed class FilePullListener : IDisposable
             StartupLog.Mark($"filePull: connexion acceptee depuis {client.Client.RemoteEndPoint}");
             Console.WriteLine($"[StageLinkPicker] FilePullListener: connexion entrante depuis {client.Client.RemoteEndPoint}");
             client.NoDelay = true;
+            client.ReceiveTimeout = ReceiveTimeoutMs;
             // Each transfer runs on its own task, so one slow sender does not block the next
             // accept.
             _ = Task.Run(() => HandleTransfer(client));
@@ -167,6 +172,8 @@ internal sealed class FilePullListener : IDisposable
             catch (Exception ex)
             {
                 StartupLog.Mark("filePull: ECHEC reception - " + ex.Message);
+                // The broken batch is closed, so a file sent again starts a fresh folder.
+                lock (_batchLock) _activeBatchRoot = null;
                 Console.WriteLine($"[StageLinkPicker] FilePullListener: EXCEPTION reception - {ex.GetType().Name} - {ex.Message}");
                 // The socket may already be dead; the failure event is still raised.
                 try
@@ -236,8 +243,9 @@ internal sealed class FilePullListener : IDisposable
 
         var (dirSegments, leafName) = SanitizeRelativePath(offer.FileName);
         // One random folder per batch, kept across connections until a file arrives with
-        // BatchRemaining 0. Concurrent transfers share this field without a lock.
-        var batchRoot = _activeBatchRoot ??= Path.Combine(baseDir, Guid.NewGuid().ToString("N"));
+        // BatchRemaining 0 or a transfer fails.
+        string batchRoot;
+        lock (_batchLock) batchRoot = _activeBatchRoot ??= Path.Combine(baseDir, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(batchRoot);
         var dir = dirSegments.Length == 0
             ? batchRoot
@@ -258,7 +266,8 @@ internal sealed class FilePullListener : IDisposable
                 // Reads exactly FileSize bytes; anything sent after them is not consumed as file
                 // data.
                 var read = stream.Read(buffer, 0, chunk);
-                // End of stream before FileSize: the partial file is left on disk.
+                // End of stream before FileSize: the partial file is left on disk, in a batch folder
+                // that the failure closes.
                 if (read == 0)
                     throw new IOException($"Connexion interrompue apres {total} octet(s) recu(s) sur {offer.FileSize} attendu(s).");
                 total += read;
@@ -271,29 +280,29 @@ internal sealed class FilePullListener : IDisposable
         var topLevelPath = dirSegments.Length == 0
             ? tempPath
             : Path.Combine(batchRoot, dirSegments[0]);
-        // A failed transfer never reaches this line, so the next batch reuses the same folder.
-        if (offer.BatchRemaining == 0) _activeBatchRoot = null;
+        // A failed transfer never reaches this line; HandleTransfer closes its batch instead.
+        if (offer.BatchRemaining == 0) lock (_batchLock) _activeBatchRoot = null;
         Console.WriteLine($"[StageLinkPicker] FilePullListener: octets recus, fichier cree a {tempPath}");
         return (tempPath, topLevelPath);
     }
 
     // Repertoire du lot en cours, libere apres le dernier fichier du lot.
     private string? _activeBatchRoot;
+    private readonly object _batchLock = new();
 
     // Supprime les repertoires de plus d'une heure, pour eviter que les fichiers
     // recus ne s'accumulent indefiniment.
-    private static void PurgeOldTempFiles(string root)
+    private void PurgeOldTempFiles(string root)
     {
         try
         {
-            // Judged by creation time, so a batch folder can be deleted while one of its files is
-            // still arriving more than an hour later.
+            // Judged by creation time; the batch still open is kept, however old.
             var cutoff = DateTime.UtcNow - TimeSpan.FromHours(1);
             foreach (var dir in Directory.GetDirectories(root))
             {
                 try
                 {
-                    if (Directory.GetCreationTimeUtc(dir) < cutoff)
+                    if (dir != _activeBatchRoot && Directory.GetCreationTimeUtc(dir) < cutoff)
                         Directory.Delete(dir, recursive: true);
                 }
                 catch { }

@@ -53,13 +53,13 @@ float4 PSMain(VSOutput input) : SV_TARGET
 // R8G8 pour UV) sur la MEME ressource. Conversion BT.601 full-range (Windows
 // Graphics Capture/Media Foundation sortent du 0-255 complet, pas la plage TV
 // 16-235) directement sur GPU, plus aucune conversion couleur en C#.
-Texture2D<float> yTexture : register(t0);
-Texture2D<float2> uvTexture : register(t1);
+Texture2DArray<float> yTexture : register(t0);
+Texture2DArray<float2> uvTexture : register(t1);
 
 float4 PSMainNv12(VSOutput input) : SV_TARGET
 {
-    float y = yTexture.Sample(videoSampler, input.uv);
-    float2 uv = uvTexture.Sample(videoSampler, input.uv) - float2(0.5, 0.5);
+    float y = yTexture.Sample(videoSampler, float3(input.uv, 0));
+    float2 uv = uvTexture.Sample(videoSampler, float3(input.uv, 0)) - float2(0.5, 0.5);
 
     float r = y + 1.402 * uv.y;
     float g = y - 0.344136 * uv.x - 0.714136 * uv.y;
@@ -305,10 +305,10 @@ float4 PSMainNv12(VSOutput input) : SV_TARGET
     _ySrv = _device.CreateShaderResourceView(texture, ySrvDesc);
     _uvSrv = _device.CreateShaderResourceView(texture, uvSrvDesc);
 
-    // In this mode the width and height are only recorded; no texture is allocated, so the next
-    // BGRA frame will always recreate _frameTexture.
-    _frameTextureWidth = frameWidth;
-    _frameTextureHeight = frameHeight;
+    // In this mode no texture is allocated; the recorded size is cleared, so the next BGRA frame
+    // will always recreate _frameTexture.
+    _frameTextureWidth = 0;
+    _frameTextureHeight = 0;
     _currentMode = FrameMode.Nv12;
   }
 

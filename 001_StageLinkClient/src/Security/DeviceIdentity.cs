@@ -64,6 +64,9 @@ namespace StageLink.Client.Security
 
         private static string FilePath => Path.Combine(AppDataPaths.DataDirectory, "stagelink-paired-servers.json");
 
+        /// <summary>Set when the file was there but could not be read or parsed at Load.</summary>
+        private bool _unread;
+
         public static PairedServersStore Load()
         {
             try
@@ -75,7 +78,7 @@ namespace StageLink.Client.Security
                     if (value is not null) return value;
                 }
             }
-            catch { }
+            catch { return new PairedServersStore { _unread = true }; }
             return new PairedServersStore();
         }
 
@@ -106,9 +109,16 @@ namespace StageLink.Client.Security
         private void Save()
         {
             // Write errors are swallowed, so keys may exist only in memory until a later save
-            // succeeds.
+            // succeeds. A file unread at Load is read first, so its keys are kept; while it still
+            // cannot be read, it is not overwritten.
             try
             {
+                if (_unread)
+                {
+                    foreach (var pair in JsonSerializer.Deserialize<PairedServersStore>(File.ReadAllText(FilePath))?.KeysBase64 ?? new())
+                        if (!KeysBase64.ContainsKey(pair.Key)) KeysBase64[pair.Key] = pair.Value;
+                    _unread = false;
+                }
                 string json = JsonSerializer.Serialize(this);
                 File.WriteAllText(FilePath, json);
             }

@@ -57,9 +57,9 @@ internal static class CodecApiInterop
         IntPtr variantPtr = IntPtr.Zero;
         try
         {
-            // 16 bytes is the size of a VARIANT on x64; the variant is freed but never cleared,
-            // which is enough for a numeric value.
-            variantPtr = Marshal.AllocHGlobal(16);
+            // 24 bytes is the size of a VARIANT on x64 (16 on x86); the variant is freed but never
+            // cleared, which is enough for a numeric value.
+            variantPtr = Marshal.AllocHGlobal(24);
             Marshal.GetNativeVariantForObject(boxedValue, variantPtr);
 
             // Slot 9 of ICodecAPI is SetValue.
