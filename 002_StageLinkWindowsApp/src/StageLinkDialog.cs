@@ -139,6 +139,9 @@ public sealed class StageLinkDialog : StageLinkChromeForm
             detailsPanel.Controls.Add(detailsLabel);
 
             rootPanel.Controls.Add(detailsPanel);
+            // Docking runs from the last control to the first, so the fill pane, moved to the
+            // front, takes only what the message and the button row leave.
+            detailsPanel.BringToFront();
         }
         else
         {
@@ -196,7 +199,8 @@ public sealed class StageLinkDialog : StageLinkChromeForm
             {
                 var scrollPanel = new Panel { Dock = DockStyle.Fill };
                 scrollPanel.AutoScroll = true;
-                scrollPanel.Padding = new Padding(MessageBadgeAndGap, 0, 0, 0);
+                // The message panel's padding keeps the docked scroll panel clear of the badge.
+                messagePanel.Padding = new Padding(MessageBadgeAndGap, 0, 0, 0);
 
                 // AutoSize with a maximum width of 400 and a height of 0 wraps the text at 400 px
                 // and lets the label grow as tall as it needs. The AutoScroll parent then shows a

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using StageLink.Common.Launch;
@@ -26,6 +27,29 @@ public class LauncherTests
 
         Assert.True(shown);
         Assert.Equal(expectedCode, code);
+    }
+
+    [Fact]
+    public void DetailsFillTheSpaceBetweenTheMessageAndTheButtonRow()
+    {
+        Rectangle[] panels = [];
+        var (_, shown) = WhileWindowOpen<StageLinkDialog, int>(
+            dialog =>
+            {
+                // The details pane first, then the message and the button row around it.
+                var root = dialog.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Fill);
+                panels = root.Controls.OfType<Panel>().OrderBy(p => p.Dock != DockStyle.Fill).Select(p => p.Bounds).ToArray();
+                dialog.Close();
+            },
+            () =>
+            {
+                StageLinkDialog.Show("message", "details", StageLinkDialogKind.Error);
+                return 0;
+            });
+
+        Assert.True(shown);
+        Assert.Equal(3, panels.Length);
+        Assert.All(panels.Skip(1), other => Assert.False(other.IntersectsWith(panels[0])));
     }
 
     [Fact]
