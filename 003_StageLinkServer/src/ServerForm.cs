@@ -255,7 +255,10 @@ public sealed class ServerForm : Form
         {
             // A code in use is shown large in monospace, and the "no code" text in a smaller
             // regular font. The width is measured after the font changes.
+            var previousFont = _lblPairingCode.Font;
             _lblPairingCode.Font = hasCode ? new Font("Consolas", 20F, FontStyle.Bold) : new Font("Segoe UI", 11F, FontStyle.Regular);
+            // The font made by the previous call is released; the theme's shared font is kept.
+            if (previousFont != Theme.MonoFont) previousFont.Dispose();
             _lblPairingCode.ForeColor = hasCode ? Theme.Accent : Theme.Muted;
             // Measuring with an unbounded size gives the width of the text on one line, with no
             // wrapping.
@@ -517,7 +520,8 @@ public sealed class ServerForm : Form
             _perfText = Loc.F("diag.perf.value", snap.CpuPercent.ToString("0.0"), snap.MemoryMb.ToString("0.0"), snap.CapturedFps.ToString("0.0"));
         }));
 
-        _controlServer.ClientConnected += (_, ep) => BeginInvoke(new Action(() =>
+        // Set once the Control is paired, as ClientDisconnected is raised only for a paired one.
+        _controlServer.ClientAuthorized += (_, ep) => BeginInvoke(new Action(() =>
         {
             _controlConnected = true;
             UpdateConnectionSummary();

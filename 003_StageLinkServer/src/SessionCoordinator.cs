@@ -53,12 +53,16 @@ public sealed class SessionCoordinator
         bool start;
         // The channel set dedups by name, so a repeated connect of the same channel neither
         // double-counts nor raises a second SessionStarted.
-        lock (_lock) { _connectedChannels.Add(channel); start = !_active; _active = true; }
-        if (start)
+        lock (_lock)
         {
-            // Handlers run on the notifier thread outside the lock, so a slow or re-entrant
-            // handler cannot block or deadlock the connect path.
-            _notifications.Add(() => SessionStarted?.Invoke(this, EventArgs.Empty));
+            _connectedChannels.Add(channel); start = !_active; _active = true;
+            if (start)
+            {
+                // Queued under the lock, so starts and ends keep the order of the state changes.
+                // Handlers run on the notifier thread outside the lock, so a slow or re-entrant
+                // handler cannot block or deadlock the connect path.
+                _notifications.Add(() => SessionStarted?.Invoke(this, EventArgs.Empty));
+            }
         }
     }
 
@@ -72,10 +76,10 @@ public sealed class SessionCoordinator
             // empty while active, so SessionEnded fires once per start.
             end = _active && _connectedChannels.Count == 0;
             if (end) { _active = false; }
-        }
-        if (end)
-        {
-            _notifications.Add(() => SessionEnded?.Invoke(this, EventArgs.Empty));
+            if (end)
+            {
+                _notifications.Add(() => SessionEnded?.Invoke(this, EventArgs.Empty));
+            }
         }
     }
 }

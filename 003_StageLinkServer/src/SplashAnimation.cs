@@ -18,7 +18,8 @@ internal static class SplashAnimation
     /// </summary>
     public static PictureBox AddLogo(Form splash, int bottomReservedHeight)
     {
-        Icon? icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+        // The bitmap is a copy, so the icon is released once it is made.
+        using Icon? icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         var pb = new PictureBox
         {
             Image = icon?.ToBitmap(),

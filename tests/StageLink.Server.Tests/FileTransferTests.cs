@@ -84,6 +84,26 @@ public sealed class FileTransferTests : IDisposable
     }
 
     [Fact]
+    public void ABatchCutOffMidwayIsReceivedWhenSentAgain()
+    {
+        Assert.True(Send("un.txt", [1], 1)!.Value.Accepted);
+        using (var cut = Sandbox.Connect(_port))
+        {
+            var stream = cut.GetStream();
+            stream.Write(MessageType.FileTransferAuth, new FileTransferAuth(_device.Id, _device.Key).ToBytes());
+            stream.Write(MessageType.FileTransferOffer, new FileTransferOffer("deux.txt", 10, 0).ToBytes());
+            stream.Write([1, 2], 0, 2);
+        }
+        Assert.True(_failed.TryTake(out var failure, Sandbox.Timeout));
+        Assert.Equal("deux.txt", failure.TempFilePath);
+
+        Assert.True(Send("un.txt", [1], 1)!.Value.Accepted);
+        Assert.True(Send("deux.txt", new byte[10], 0)!.Value.Accepted);
+        Next();
+        Assert.Equal(Path.GetDirectoryName(Next().TempFilePath), Path.GetDirectoryName(Next().TempFilePath));
+    }
+
+    [Fact]
     public void AnOfferStaysInItsBatchFolderAndIsRefusedWhenTooBigOrUnpaired()
     {
         Assert.True(Send("../../dossier/c:/./évasion.txt", [1, 2], 0)!.Value.Accepted);

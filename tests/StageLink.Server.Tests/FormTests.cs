@@ -70,6 +70,14 @@ public sealed class FormTests : IDisposable
 
             _ui.Run(() => All(form).OfType<Button>().Single(b => b.Text == Loc.T("btn.newCode")).PerformClick());
             Assert.True(Sandbox.Eventually(() => Texts(form).Any(t => System.Text.RegularExpressions.Regex.IsMatch(t, "^[0-9]{6}$"))));
+
+            // A Control that leaves before it is paired leaves the Host waiting.
+            using (var unpaired = Sandbox.Connect(8766))
+            {
+                unpaired.GetStream().Write(MessageType.PairingHello, new PairingHello(Guid.NewGuid(), null, "x").ToBytes());
+                Assert.Equal(MessageType.PairingResult, unpaired.GetStream().Read().Type);
+            }
+            Assert.Contains(Loc.T("status.waiting"), Texts(form));
         }
         finally
         {

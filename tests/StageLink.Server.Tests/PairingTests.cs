@@ -78,6 +78,17 @@ public sealed class PairingTests : IDisposable
     }
 
     [Fact]
+    public void ClosingTheServerCutsItsPairedConnections()
+    {
+        var (id, key) = Sandbox.Pair(_pairing);
+        using var client = Sandbox.Connect(_port);
+        Assert.Equal(PairingStatus.Approved, Send(client.GetStream(), MessageType.PairingHello, new PairingHello(id, key, "régie").ToBytes()).Status);
+
+        _server.Dispose();
+        Assert.True(client.Closes());
+    }
+
+    [Fact]
     public void TenWrongCodesBurnTheCodeUntilTheOperatorAsksForANewOne()
     {
         var id = Guid.NewGuid();

@@ -361,6 +361,8 @@ public sealed class ControlServer : IDisposable
     {
         _stopped = true;
         _listener.Stop();
+        // The paired connections are cut too, so no input arrives after the server is gone.
+        foreach (var deviceId in _activeClients.Keys) DisconnectDevice(deviceId);
         _cursorWatcher.Dispose();
     }
 }

@@ -40,6 +40,7 @@ public sealed class FileTransferServer : IDisposable
 
     /// <summary>GUID-named folder of the batch currently being received, or null between batches.</summary>
     private string? _activeBatchRoot;
+    private readonly object _batchLock = new();
 
     public FileTransferServer(int port, PairingManager pairing)
     {
@@ -155,6 +156,8 @@ public sealed class FileTransferServer : IDisposable
                 catch (Exception saveEx)
                 {
                     StartupLog.Mark($"filetransfer: ECHEC reception - {saveEx.Message}");
+                    // The broken batch is closed, so the files sent again start a fresh folder.
+                    lock (_batchLock) _activeBatchRoot = null;
                     try
                     {
                         MessageFramer.WriteMessage(stream, MessageType.FileTransferResult, 0, new FileTransferResult(false, saveEx.Message).ToBytes());
@@ -244,7 +247,8 @@ public sealed class FileTransferServer : IDisposable
         var (folderParts, fileName) = SanitizeRelativePath(offer.FileName);
         // A new GUID folder is created only when no batch is open; every later file of the same
         // batch reuses it.
-        var batchRoot = _activeBatchRoot ??= Path.Combine(root, $"{Guid.NewGuid():N}");
+        string batchRoot;
+        lock (_batchLock) batchRoot = _activeBatchRoot ??= Path.Combine(root, $"{Guid.NewGuid():N}");
         var folderPath = Path.Combine([batchRoot, .. folderParts]);
         Directory.CreateDirectory(folderPath);
 
@@ -262,7 +266,7 @@ public sealed class FileTransferServer : IDisposable
                 var toRead = (int)Math.Min(buffer.Length, remaining);
                 var read = stream.Read(buffer, 0, toRead);
                 // Zero bytes read means the peer closed early; the partial file is left behind for
-                // the purge to remove.
+                // the purge to remove, in a batch folder that the failure closes.
                 if (read == 0)
                 {
                     throw new IOException($"Connexion interrompue apres {written} octet(s) recu(s) sur {offer.FileSize} attendu(s).");
@@ -282,10 +286,10 @@ public sealed class FileTransferServer : IDisposable
             : Path.Combine(batchRoot, folderParts[0]);
 
         // Zero remaining closes the batch, so the next offer starts a fresh folder. If a batch
-        // breaks off before this, the next transfer joins the old folder.
+        // breaks off before this, HandleTransfer closes it.
         if (offer.BatchRemaining == 0)
         {
-            _activeBatchRoot = null;
+            lock (_batchLock) _activeBatchRoot = null;
         }
 
         return (savePath, pasteTargetPath);
@@ -295,7 +299,7 @@ public sealed class FileTransferServer : IDisposable
     /// Deletes per-batch subfolders that are older than a fixed lifetime —
     /// done just before receiving a new file.
     /// </summary>
-    private static void PurgeOldTempFiles(string root)
+    private void PurgeOldTempFiles(string root)
     {
         try
         {
@@ -304,9 +308,8 @@ public sealed class FileTransferServer : IDisposable
             {
                 try
                 {
-                    // Uses creation time, so a folder still being filled can be removed once it is
-                    // an hour old.
-                    if (Directory.GetCreationTimeUtc(directory) < cutoff)
+                    // Uses creation time; the batch still open is kept, however old.
+                    if (directory != _activeBatchRoot && Directory.GetCreationTimeUtc(directory) < cutoff)
                     {
                         Directory.Delete(directory, recursive: true);
                     }
