@@ -75,9 +75,9 @@ public sealed class SessionCoordinator
             // Removing an unknown channel is harmless; the session ends only when the set becomes
             // empty while active, so SessionEnded fires once per start.
             end = _active && _connectedChannels.Count == 0;
-            if (end) { _active = false; }
             if (end)
             {
+                _active = false;
                 _notifications.Add(() => SessionEnded?.Invoke(this, EventArgs.Empty));
             }
         }
