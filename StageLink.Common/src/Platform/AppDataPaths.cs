@@ -14,9 +14,9 @@ public static class AppDataPaths
     /// </summary>
     public static string GetDataDirectory(string appSubfolder)
     {
-        var up = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var oldDir = Path.Combine(up, "StageLink", appSubfolder);
-        var newDir = Path.Combine(up, "Maestro", "StageLink", appSubfolder);
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var oldDir = Path.Combine(localAppData, "StageLink", appSubfolder);
+        var newDir = Path.Combine(localAppData, "Maestro", "StageLink", appSubfolder);
 
         // Nouveau chemin — toujours prioritaire quand il existe.
         if (Directory.Exists(newDir))
@@ -44,8 +44,8 @@ public static class AppDataPaths
     /// </summary>
     public static string MigrateLegacyRootFile(string fileName, string targetDirectory)
     {
-        var up = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var oldPath = Path.Combine(up, "StageLink", fileName);
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var oldPath = Path.Combine(localAppData, "StageLink", fileName);
         var newPath = Path.Combine(targetDirectory, fileName);
 
         // An existing new file wins; the old file is then left as it is and never compared.
