@@ -48,7 +48,7 @@ internal static class FilePullWire
     var bytes = Encoding.UTF8.GetBytes(value ?? string.Empty);
     // The limit is in UTF-8 bytes, not characters: 30000 three-byte characters are 90000 bytes and
     // fail.
-    if (bytes.Length > 65535)
+    if (bytes.Length > ushort.MaxValue)
       throw new FormatException(
         $"FilePull: chaine trop longue pour un prefixe u16 ({bytes.Length} octets UTF-8, max {ushort.MaxValue}).");
     WriteU16(buf, bytes.Length);
