@@ -71,9 +71,9 @@ public readonly record struct FilePullListResponse(
       // true.
       bool isDir = (r.ReadU8() & 0x01) != 0;
       long size  = r.ReadI64();
-      string nm  = r.ReadString();
-      string tk  = r.ReadString();
-      entries.Add(new FilePullEntry(isDir, size, nm, tk));
+      string name = r.ReadString();
+      string token = r.ReadString();
+      entries.Add(new FilePullEntry(isDir, size, name, token));
     }
     r.ExpectEnd();
     return new FilePullListResponse(dirToken, hasParent, parentTok, truncated, entries);
