@@ -8,7 +8,7 @@ public static class MessageFramer
 {
     public const byte ProtocolVersion = 1;
     private const int HeaderSize = 10; // 4 + 1 + 1 + 4
-    private const int MaxPayloadBytes = 64 * 1024 * 1024; // 64 MiB 安全上限
+    private const int MaxPayloadBytes = 64 * 1024 * 1024; // 64 MiB : plafond de sécurité
 
     public static void WriteMessage(Stream stream, MessageType type, uint sequence, ReadOnlySpan<byte> payload)
     {
