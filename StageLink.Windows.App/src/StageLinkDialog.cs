@@ -153,11 +153,11 @@ public sealed class StageLinkDialog : StageLinkChromeForm
             buttonRow.Resize += (_, _) => LayoutCentered();
             buttonRow.Controls.Add(btnOk);
             LayoutCentered();
-            // This value is used as a width, not a height: 520 minus 2 x 28 padding minus 64 for
+            // 520 minus 2 x 28 padding minus 64 for
             // the badge leaves 400 px for the text. The label's MaximumSize uses the same width so
             // wrapping matches the measurement.
-            var MessageZoneHeight = 400;
-            Size messageSize = TextRenderer.MeasureText(message, StageLinkTheme.FontBody, new Size(MessageZoneHeight, int.MaxValue), TextFormatFlags.WordBreak);
+            var messageTextWidth = 400;
+            Size messageSize = TextRenderer.MeasureText(message, StageLinkTheme.FontBody, new Size(messageTextWidth, int.MaxValue), TextFormatFlags.WordBreak);
             // The extra 8 px is added to the measured height before it is compared with the zone
             // limits.
             int neededHeight = messageSize.Height + 8;
@@ -209,7 +209,7 @@ public sealed class StageLinkDialog : StageLinkChromeForm
                 {
                     Text = message,
                     AutoSize = true,
-                    MaximumSize = new Size(MessageZoneHeight, 0),
+                    MaximumSize = new Size(messageTextWidth, 0),
                     Font = StageLinkTheme.FontBody,
                     ForeColor = StageLinkTheme.Text,
                     BackColor = Color.Transparent,
