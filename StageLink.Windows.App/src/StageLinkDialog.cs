@@ -40,7 +40,7 @@ public sealed class StageLinkDialog : StageLinkChromeForm
         Rectangle nameRect = new Rectangle(18, y, 90, 20);
         TextRenderer.DrawText(g, role.Name, StageLinkTheme.FontDetails, nameRect, StageLinkTheme.Text, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
 
-        Rectangle acronymRect = new Rectangle(108, y, Math.Max(1, 122), 20);
+        Rectangle acronymRect = new Rectangle(108, y, 122, 20);
         TextRenderer.DrawText(g, "(" + role.Acronym + ")", StageLinkTheme.FontCardDesc, acronymRect, StageLinkTheme.Muted, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
 
         Rectangle descRect = new Rectangle(RoleColumnWidth, y, Math.Max(1, panelWidth - RoleColumnWidth - MessageBottomMargin), 20);
@@ -238,7 +238,7 @@ public sealed class StageLinkDialog : StageLinkChromeForm
 
             // The height adds 44, the message zone, the 16 px gap, the 40 px button row and the 12
             // px bottom padding. A 100 px message gives 44 + 100 + 16 + 40 + 12 = 212.
-            ClientSize = new Size(CompactDialogWidth, 44 + messagePanelHeight + MessageGapToButton + MessageButtonRowHeight + MessageBottomMargin);
+            ClientSize = new Size(CompactDialogWidth, TitleStripHeight + messagePanelHeight + MessageGapToButton + MessageButtonRowHeight + MessageBottomMargin);
         }
 
         Controls.Add(rootPanel);
