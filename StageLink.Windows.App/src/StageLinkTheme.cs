@@ -343,16 +343,16 @@ internal static class StageLinkTheme
         // Person silhouette (head and shoulders) carved into the disc in the panel color.
         using var panelBrush = new SolidBrush(Panel);
 
-        var hr = headDiameter * 0.36f;
+        var personHeadSize = headDiameter * 0.36f;
         var headCx = head.X + head.Width / 2f;
-        var headCy = head.Y + head.Height * 0.2f;
-        var headR = new RectangleF(headCx - hr / 2f, headCy, hr, hr);
-        g.FillEllipse(panelBrush, headR);
+        var personHeadTop = head.Y + head.Height * 0.2f;
+        var personHead = new RectangleF(headCx - personHeadSize / 2f, personHeadTop, personHeadSize, personHeadSize);
+        g.FillEllipse(panelBrush, personHead);
 
-        var shr = hr * 1.8f;
+        var shouldersSize = personHeadSize * 1.8f;
         // The shoulders overlap the head by 10% of its size. Only the upper half-ellipse from 180
         // to 360 degrees is filled.
-        var shoulders = new RectangleF(headCx - shr / 2f, headR.Bottom - hr * 0.1f, shr, shr);
+        var shoulders = new RectangleF(headCx - shouldersSize / 2f, personHead.Bottom - personHeadSize * 0.1f, shouldersSize, shouldersSize);
         using var crop = new GraphicsPath();
         crop.AddArc(shoulders, 180f, 180f);
         crop.CloseFigure();
