@@ -153,9 +153,8 @@ public sealed class StageLinkDialog : StageLinkChromeForm
             buttonRow.Resize += (_, _) => LayoutCentered();
             buttonRow.Controls.Add(btnOk);
             LayoutCentered();
-            // 520 minus 2 x 28 padding minus 64 for
-            // the badge leaves 400 px for the text. The label's MaximumSize uses the same width so
-            // wrapping matches the measurement.
+            // 520 minus 2 x 28 padding minus 64 for the badge leaves 400 px for the text. The
+            // label's MaximumSize uses the same width so wrapping matches the measurement.
             var messageTextWidth = 400;
             Size messageSize = TextRenderer.MeasureText(message, StageLinkTheme.FontBody, new Size(messageTextWidth, int.MaxValue), TextFormatFlags.WordBreak);
             // The extra 8 px is added to the measured height before it is compared with the zone
