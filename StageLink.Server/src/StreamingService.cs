@@ -391,7 +391,7 @@ public sealed class StreamingService : IDisposable
                 // logged frames are reported once.
                 int dropped = Interlocked.Exchange(ref _framesDroppedSincePrevious, 0);
                 _logger.LogFrame(sequence, encoded.Length, encodeConvertMs, encodeMfMs, sendMs, _adaptive.LevelMultiplier,
-                    frame.CaptureMs, frame.WgcRawDeltaMs, frame.ThrottleDropped, dropped,
+                    frame.CaptureMs, frame.CaptureDeltaMs, frame.ThrottleDropped, dropped,
                     _lastPerf.CpuPercent, _lastPerf.MemoryMb, _lastPerf.CapturedFps, isKeepalive ? "keepalive" : "");
                 _videoServer.SendFrame(MessageType.FrameTimestamp, BitConverter.GetBytes(frame.Timestamp.Ticks));
             }

@@ -19,7 +19,7 @@ public sealed class CapturedFrame : IDisposable
     /// <summary>Time spent copying the screen.</summary>
     public double CaptureMs { get; }
     /// <summary>Time since the previous capture.</summary>
-    public double WgcRawDeltaMs { get; }
+    public double CaptureDeltaMs { get; }
     /// <summary>Capture ticks skipped before this frame because the previous copy overran.</summary>
     public int ThrottleDropped { get; }
 
@@ -28,7 +28,7 @@ public sealed class CapturedFrame : IDisposable
         Bitmap = bitmap;
         Timestamp = timestamp;
         CaptureMs = captureMs;
-        WgcRawDeltaMs = rawDeltaMs;
+        CaptureDeltaMs = rawDeltaMs;
         ThrottleDropped = throttleDropped;
     }
 
