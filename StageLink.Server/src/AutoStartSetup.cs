@@ -33,9 +33,9 @@ static class AutoStartSetup
     {
         // When a launcher executable exists, sign-in starts it in the host role instead of this
         // process.
-        var stub = Environment.GetEnvironmentVariable("STAGELINK_LAUNCHER_EXE_PATH");
-        if (!string.IsNullOrEmpty(stub) && File.Exists(stub))
-            return (stub, "--role host");
+        var launcherPath = Environment.GetEnvironmentVariable("STAGELINK_LAUNCHER_EXE_PATH");
+        if (!string.IsNullOrEmpty(launcherPath) && File.Exists(launcherPath))
+            return (launcherPath, "--role host");
 
         return (System.Reflection.Assembly.GetEntryAssembly()?.Location, null);
     }
