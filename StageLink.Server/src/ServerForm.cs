@@ -590,8 +590,8 @@ public sealed class ServerForm : Form
 
         _fileTransfer.FileReceiveFailed += (_, info) => BeginInvoke(new Action(() =>
         {
-            _lblFileTransfer.Text = Loc.F("filetransfer.failed", info.TempFilePath);
-            MessageBox.Show(this, Loc.F("msg.fileTransferFailed", info.TempFilePath, info.Message), Loc.T("msgTitle"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            _lblFileTransfer.Text = Loc.F("filetransfer.failed", info.FileName);
+            MessageBox.Show(this, Loc.F("msg.fileTransferFailed", info.FileName, info.Message), Loc.T("msgTitle"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }));
 
         _clipboardPush.FilePushing += (_, fileName) => BeginInvoke(new Action(() =>

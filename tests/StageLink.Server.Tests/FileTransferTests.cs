@@ -15,7 +15,7 @@ public sealed class FileTransferTests : IDisposable
     private readonly int _port = Sandbox.FreePort();
     private readonly (Guid Id, byte[] Key) _device;
     private readonly BlockingCollection<(string TempFilePath, string SourceDescription, long FileSize, string Md5Hash, int Remaining)> _received = new();
-    private readonly BlockingCollection<(string TempFilePath, string Message)> _failed = new();
+    private readonly BlockingCollection<(string FileName, string Message)> _failed = new();
 
     public FileTransferTests()
     {
@@ -95,7 +95,7 @@ public sealed class FileTransferTests : IDisposable
             stream.Write([1, 2], 0, 2);
         }
         Assert.True(_failed.TryTake(out var failure, Sandbox.Timeout));
-        Assert.Equal("deux.txt", failure.TempFilePath);
+        Assert.Equal("deux.txt", failure.FileName);
 
         Assert.True(Send("un.txt", [1], 1)!.Value.Accepted);
         Assert.True(Send("deux.txt", new byte[10], 0)!.Value.Accepted);
@@ -116,7 +116,7 @@ public sealed class FileTransferTests : IDisposable
         var refused = Send("enorme.iso", [], 0, size: FileTransferServer.MaxFileSizeBytes + 1)!.Value;
         Assert.False(refused.Accepted);
         Assert.True(_failed.TryTake(out var failure, Sandbox.Timeout));
-        Assert.Equal("enorme.iso", failure.TempFilePath);
+        Assert.Equal("enorme.iso", failure.FileName);
 
         Assert.Null(Send("intrus.txt", [1], 0, key: new byte[32]));
         Assert.Empty(_received);

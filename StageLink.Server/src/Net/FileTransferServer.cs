@@ -58,7 +58,7 @@ public sealed class FileTransferServer : IDisposable
 
     /// <summary>Raised when a transfer fails to save, with a human-readable reason.</summary>
     /// The first element is the offered file name: nothing was saved.
-    public event EventHandler<(string TempFilePath, string Message)>? FileReceiveFailed;
+    public event EventHandler<(string FileName, string Message)>? FileReceiveFailed;
 
     public void Start()
     {
