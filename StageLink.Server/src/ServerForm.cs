@@ -1047,7 +1047,7 @@ public sealed class ServerForm : Form
             y += row.Height + row.Margin.Bottom;
         }
 
-        ((ScrollableControl)_mainPanel).AutoScrollMinSize = new Size(0, y + _mainPanel.Padding.Bottom);
+        _mainPanel.AutoScrollMinSize = new Size(0, y + _mainPanel.Padding.Bottom);
     }
 
     private Size MeasureMainPanelContent()
