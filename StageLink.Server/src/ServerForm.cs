@@ -193,12 +193,12 @@ public sealed class ServerForm : Form
             Theme.DrawChainLogo(g, logoRect, Theme.Accent);
             var stageSize = System.Windows.Forms.TextRenderer.MeasureText("Stage", headerWordmarkFont, Size.Empty, TextFormatFlags.NoPadding);
             var linkSize = System.Windows.Forms.TextRenderer.MeasureText("Link", headerWordmarkFont, Size.Empty, TextFormatFlags.NoPadding);
-            var wx = (int)(logoRect.Right + 10);
-            var stageRect = new Rectangle(wx, 12, stageSize.Width, stageSize.Height);
+            var wordmarkX = (int)(logoRect.Right + 10);
+            var stageRect = new Rectangle(wordmarkX, 12, stageSize.Width, stageSize.Height);
             System.Windows.Forms.TextRenderer.DrawText(g, "Stage", headerWordmarkFont, stageRect, Theme.Text, TextFormatFlags.NoPadding);
-            var linkRect = new Rectangle(wx + stageSize.Width, 12, linkSize.Width, linkSize.Height);
+            var linkRect = new Rectangle(wordmarkX + stageSize.Width, 12, linkSize.Width, linkSize.Height);
             System.Windows.Forms.TextRenderer.DrawText(g, "Link", headerWordmarkFont, linkRect, Theme.Blue, TextFormatFlags.NoPadding);
-            var subRect = new Rectangle(wx, stageRect.Bottom + 4, 320, 18);
+            var subRect = new Rectangle(wordmarkX, stageRect.Bottom + 4, 320, 18);
             System.Windows.Forms.TextRenderer.DrawText(g, Loc.T("role.host.subtitle"), headerTagFont, subRect, Theme.Muted, TextFormatFlags.Left);
         };
         // Selecteur de langue positionne au bord droit du header, centre verticalement.
@@ -321,9 +321,9 @@ public sealed class ServerForm : Form
         Controls.Add(headerPanel);
 
         Theme.ApplyDark(this);
-        foreach (var lbl in new Control[] { footerOptionsRow, connectionDot, _lblConnectionSummary, pairingCodeBlock, pairingHeaderLabel, _lblPairingCode, _lblServerIp, _lblPairingEmailStatus })
+        foreach (var control in new Control[] { footerOptionsRow, connectionDot, _lblConnectionSummary, pairingCodeBlock, pairingHeaderLabel, _lblPairingCode, _lblServerIp, _lblPairingEmailStatus })
         {
-            lbl.BackColor = Theme.Panel;
+            control.BackColor = Theme.Panel;
         }
         authorizedLabel.BackColor = Theme.Panel2;
         Theme.StylePrimaryButton(_btnNewCode);
@@ -344,9 +344,9 @@ public sealed class ServerForm : Form
 
         // Selecteur de langue (menu deroulant) : "Automatique" (null) + les langues du catalogue.
         _cmbLanguage.Items.Add(new LanguageItem(null));
-        foreach (var l in LanguageInfo.All)
+        foreach (var language in LanguageInfo.All)
         {
-            _cmbLanguage.Items.Add(new LanguageItem(l));
+            _cmbLanguage.Items.Add(new LanguageItem(language));
         }
         // An empty Language setting means automatic, which is item 0. A stored code that matches
         // no catalog entry also falls back to item 0.
