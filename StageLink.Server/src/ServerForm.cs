@@ -1266,10 +1266,10 @@ public sealed class ServerForm : Form
             System.Windows.Forms.Clipboard.SetFileDropList(items);
             // The modifier is pressed first and released last, so the target application sees the
             // whole paste shortcut.
-            InputInjector.Key(0x11, true);
-            InputInjector.Key(0x56, true);
-            InputInjector.Key(0x56, false);
-            InputInjector.Key(0x11, false);
+            InputInjector.Key((int)Keys.ControlKey, true);
+            InputInjector.Key((int)Keys.V, true);
+            InputInjector.Key((int)Keys.V, false);
+            InputInjector.Key((int)Keys.ControlKey, false);
         }
         catch
         {
