@@ -44,7 +44,7 @@ public static class DiscoveryClient
     {
         // Concurrent because every receive loop writes into it at the same time.
         ConcurrentDictionary<string, DiscoveredServer> found = new();
-        byte[] request = Encoding.UTF8.GetBytes("STAGELINK_DISCOVER_V1");
+        byte[] request = Encoding.UTF8.GetBytes(DiscoveryProtocol.RequestMagic);
 
         // Socket principal en "any" (construye el paquete el SO).
         UdpClient? generalSocket = null;
@@ -151,7 +151,7 @@ public static class DiscoveryClient
         // En paralelo con las salvas generales, un barrido unicast por cada subred LAN.
         Task sweepTask = generalSocket is not null
             ? Task.WhenAll(EnumerateLocalSubnetHosts(lanInterfaces).Select(
-                host => TrySendAsync(generalSocket, request, new IPEndPoint(host, 8767))))
+                host => TrySendAsync(generalSocket, request, new IPEndPoint(host, DiscoveryProtocol.Port))))
             : Task.CompletedTask;
 
         foreach (int delayMs in SalvoDelaysMs)
@@ -166,7 +166,7 @@ public static class DiscoveryClient
 
             // Each per-interface socket sends only to the directed broadcast of its own adapter.
             await Task.WhenAll(interfaceSockets.Select(
-                entry => TrySendAsync(entry.Socket, request, new IPEndPoint(entry.Directed, 8767)))).ConfigureAwait(false);
+                entry => TrySendAsync(entry.Socket, request, new IPEndPoint(entry.Directed, DiscoveryProtocol.Port)))).ConfigureAwait(false);
         }
 
         // Awaited last so the sweep, started before the salvos, runs concurrently with them.
