@@ -64,7 +64,7 @@ namespace StageLink.Client
             Text = Loc.T("flow.wifiHint"),
             ForeColor = Theme.Muted,
         };
-        private readonly ThemedSlider _trkQuality = new ThemedSlider { Minimum = 1, Maximum = 10, Width = 140 };
+        private readonly ThemedSlider _trkQuality = new ThemedSlider { Minimum = QualityPreset.MinLevel, Maximum = QualityPreset.MaxLevel, Width = 140 };
         private readonly RenderSurface _preview = new() { Dock = DockStyle.Fill, Visible = false };
         private readonly D3D11Presenter _presenter = new();
         private int _lastFormatWidth = -1;
@@ -79,13 +79,13 @@ namespace StageLink.Client
         private const int IdleCardWidth = 387;
         private const int IdleCardInnerWidth = 347;
         private const int MaxStatusLabelWidth = 440;
-        private readonly Label _lblStatus = new() { AutoSize = true, MaximumSize = new Size(440, 0), TextAlign = ContentAlignment.TopCenter, Text = Loc.T("status.initial") };
-        private readonly Label _lblControlStatus = new() { AutoSize = true, MaximumSize = new Size(440, 0), TextAlign = ContentAlignment.TopCenter, Text = Loc.T("control.initial") };
+        private readonly Label _lblStatus = new() { AutoSize = true, MaximumSize = new Size(MaxStatusLabelWidth, 0), TextAlign = ContentAlignment.TopCenter, Text = Loc.T("status.initial") };
+        private readonly Label _lblControlStatus = new() { AutoSize = true, MaximumSize = new Size(MaxStatusLabelWidth, 0), TextAlign = ContentAlignment.TopCenter, Text = Loc.T("control.initial") };
         private string _decoderStatusText = Loc.T("decoder.waiting");
         private string _statsText = Loc.T("stats.initial");
         private string _logFileText = "Journal : -";
-        private readonly Label _lblPairingStatus = new() { AutoSize = true, MaximumSize = new Size(440, 0), TextAlign = ContentAlignment.TopCenter, Text = Loc.T("pairing.initial") };
-        private readonly Label _lblFileTransfer = new() { AutoSize = true, MaximumSize = new Size(440, 0), TextAlign = ContentAlignment.TopCenter, Visible = false };
+        private readonly Label _lblPairingStatus = new() { AutoSize = true, MaximumSize = new Size(MaxStatusLabelWidth, 0), TextAlign = ContentAlignment.TopCenter, Text = Loc.T("pairing.initial") };
+        private readonly Label _lblFileTransfer = new() { AutoSize = true, MaximumSize = new Size(MaxStatusLabelWidth, 0), TextAlign = ContentAlignment.TopCenter, Visible = false };
         private readonly Queue<(string path, string? relativeName)> _outgoingFileQueue = new();
         private bool _processingOutgoingQueue;
         private readonly List<string> _pullBatch = new();
@@ -971,7 +971,7 @@ namespace StageLink.Client
                 _renderSamples = 0;
             };
             _refreshTimer.Start();
-            _logger.LogEvent("session demarree (build-111 TRACE)");
+            _logger.LogEvent($"session demarree ({BuildTag})");
             Diagnostics.StartupLog.Mark("ClientForm ctor: fin (fenetre prete, en attente de l'evenement Load)");
 
             // Size, capture exclusion, Media Foundation and D3D11 setup wait until Load, because
