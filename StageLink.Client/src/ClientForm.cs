@@ -630,7 +630,7 @@ namespace StageLink.Client
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     // Relance l'application pour que la nouvelle langue prenne effet, puis ferme.
-                    try { var p = System.Reflection.Assembly.GetEntryAssembly()?.Location; if (p != null) Process.Start(new ProcessStartInfo(p) { UseShellExecute = true }); } catch { }
+                    try { var exePath = System.Reflection.Assembly.GetEntryAssembly()?.Location; if (exePath != null) Process.Start(new ProcessStartInfo(exePath) { UseShellExecute = true }); } catch { }
                     Application.Exit();
                 }
             };
@@ -865,10 +865,10 @@ namespace StageLink.Client
                         if (localPaths.Count > 0)
                         {
                             // Clic simule a la derniere position connue de la souris sur l'apercu.
-                            if (_lastMouseNormX is float dx && _lastMouseNormY is float dy)
+                            if (_lastMouseNormX is float normX && _lastMouseNormY is float normY)
                             {
-                                _control.SendMouseButton(MouseButtonKind.Left, true, dx, dy);
-                                _control.SendMouseButton(MouseButtonKind.Left, false, dx, dy);
+                                _control.SendMouseButton(MouseButtonKind.Left, true, normX, normY);
+                                _control.SendMouseButton(MouseButtonKind.Left, false, normX, normY);
                             }
                             EnqueueFilesToSend(localPaths);
                         }
@@ -1326,8 +1326,8 @@ namespace StageLink.Client
             if (e.Data?.GetData(DataFormats.FileDrop) is not string[] paths || paths.Length == 0) return;
             // Positionne le pointeur cote serveur sous le depot et y simule un clic avant l'envoi
             // des fichiers.
-            var screenPoint = _preview.PointToClient(new Point(e.X, e.Y));
-            if (TryMapToNormalized(screenPoint, out var normX, out var normY))
+            var previewPoint = _preview.PointToClient(new Point(e.X, e.Y));
+            if (TryMapToNormalized(previewPoint, out var normX, out var normY))
             {
                 _control.SendMouseMove(normX, normY);
                 _control.SendMouseButton(MouseButtonKind.Left, true, normX, normY);
@@ -1492,13 +1492,13 @@ namespace StageLink.Client
             var boxAspect = (float)boxWidth / boxHeight;
             if (frameAspect > boxAspect)
             {
-                var displayWidth = (int)(boxWidth / frameAspect);
-                var displayX = (boxHeight - displayWidth) / 2;
-                return new Rectangle(0, displayX, boxWidth, displayWidth);
+                var displayHeight = (int)(boxWidth / frameAspect);
+                var displayY = (boxHeight - displayHeight) / 2;
+                return new Rectangle(0, displayY, boxWidth, displayHeight);
             }
-            var displayHeight = (int)(boxHeight * frameAspect);
-            var displayY = (boxWidth - displayHeight) / 2;
-            return new Rectangle(displayY, 0, displayHeight, boxHeight);
+            var displayWidth = (int)(boxHeight * frameAspect);
+            var displayX = (boxWidth - displayWidth) / 2;
+            return new Rectangle(displayX, 0, displayWidth, boxHeight);
         }
 
         // Conversion inverse de TryMapToNormalized: position normalisee 0-1 dans l'espace de l'image
