@@ -120,7 +120,7 @@ namespace StageLink.Client
         private H264StreamDecoder? _decoder;
         private readonly StatsLogger _logger = new();
         private DecodedFrame? _pendingFrame;
-        private readonly object _pendingBitmapLock = new();
+        private readonly object _pendingFrameLock = new();
         private bool _renderScheduled;
         private int _frameWidth;
         private int _frameHeight;
@@ -131,7 +131,7 @@ namespace StageLink.Client
         private long _bytesReceived;
         private long _sequenceGaps;
         private uint? _lastSequence;
-        private int _messagesThisSecond;
+        private int _framesThisSecond;
         private int _lastFps;
         private double _mfMsSum;
         private double _mfMsMax;
@@ -928,8 +928,8 @@ namespace StageLink.Client
             // sums are averaged and reset each tick, so each figure covers only the last second.
             _refreshTimer.Tick += (_, _) =>
             {
-                _lastFps = _messagesThisSecond;
-                _messagesThisSecond = 0;
+                _lastFps = _framesThisSecond;
+                _framesThisSecond = 0;
                 var timingPart = _timingSamples > 0
                     ? Loc.F("stats.decodeTiming",
                         $"{_mfMsSum / _timingSamples:0.0}", $"{_mfMsMax:0.0}",
@@ -1289,7 +1289,7 @@ namespace StageLink.Client
 
             // Libère la dernière image décodée en attente de rendu pour qu'elle ne ressorte pas à
             // la connexion suivante.
-            lock (_pendingBitmapLock)
+            lock (_pendingFrameLock)
             {
                 _pendingFrame?.Dispose();
                 _pendingFrame = null;
@@ -2021,7 +2021,7 @@ namespace StageLink.Client
         /// </summary>
         private void ShowFrame(DecodedFrame frame)
         {
-            Interlocked.Increment(ref _messagesThisSecond);
+            Interlocked.Increment(ref _framesThisSecond);
 
             // Once the window handle is gone, BeginInvoke cannot run, so this method owns the
             // frame and must release it here.
@@ -2033,7 +2033,7 @@ namespace StageLink.Client
 
             DecodedFrame? dropped;
             bool schedule;
-            lock (_pendingBitmapLock)
+            lock (_pendingFrameLock)
             {
                 dropped = _pendingFrame;
                 _pendingFrame = frame;
@@ -2043,7 +2043,7 @@ namespace StageLink.Client
             }
 
             // Disposed after the lock is released so that releasing a texture or bitmap never
-            // holds up the render loop waiting on _pendingBitmapLock.
+            // holds up the render loop waiting on _pendingFrameLock.
             dropped?.Dispose();
 
             if (schedule)
@@ -2054,14 +2054,14 @@ namespace StageLink.Client
                 }
                 catch (ObjectDisposedException)
                 {
-                    lock (_pendingBitmapLock)
+                    lock (_pendingFrameLock)
                     {
                         _renderScheduled = false;
                     }
                 }
                 catch (InvalidOperationException)
                 {
-                    lock (_pendingBitmapLock)
+                    lock (_pendingFrameLock)
                     {
                         _renderScheduled = false;
                     }
@@ -2082,7 +2082,7 @@ namespace StageLink.Client
             {
                 if (_shuttingDown) return;
                 DecodedFrame? frame;
-                lock (_pendingBitmapLock)
+                lock (_pendingFrameLock)
                 {
                     frame = _pendingFrame;
                     _pendingFrame = null;
