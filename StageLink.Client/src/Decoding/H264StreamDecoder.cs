@@ -303,10 +303,10 @@ public sealed class H264StreamDecoder : IDisposable
             var outInfo = _transform.GetOutputStreamInfo(0);
             // Flag 0x100 means the decoder supplies its own output samples; otherwise a sample is
             // preallocated here.
-            bool prev = (outInfo.Flags & 0x100) != 0;
+            bool providesSamples = (outInfo.Flags & 0x100) != 0;
             IMFSample? preallocatedOut = null;
 
-            if (!prev)
+            if (!providesSamples)
             {
                 preallocatedOut = MFCreateSample();
                 // Uses the larger of the size the decoder reports and twice stride times height,

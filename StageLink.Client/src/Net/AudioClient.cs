@@ -123,13 +123,13 @@ public sealed class AudioClient : IDisposable
   {
     while (!token.IsCancellationRequested)
     {
-      if (!MessageFramer.TryReadMessage(stream, out MessageType messageType, out uint requestId, out byte[] payload))
+      if (!MessageFramer.TryReadMessage(stream, out MessageType messageType, out uint sequence, out byte[] payload))
       {
         return;
       }
 
       // Handlers run on the receive thread, and the next message is not read until they return.
-      MessageReceived?.Invoke(this, new ReceivedMessageInfo(messageType, requestId, payload, DateTime.UtcNow));
+      MessageReceived?.Invoke(this, new ReceivedMessageInfo(messageType, sequence, payload, DateTime.UtcNow));
     }
   }
 
