@@ -48,7 +48,7 @@ float4 PSMain(VSOutput input) : SV_TARGET
     return videoTexture.Sample(videoSampler, input.uv);
 }
 
-// Etape B : le decodeur D3D11-aware sort directement une texture NV12 (deux
+// Le decodeur D3D11-aware sort directement une texture NV12 (deux
 // plans, luma+chroma) - vue ici comme deux textures a plan unique (R8 pour Y,
 // R8G8 pour UV) sur la MEME ressource. Conversion BT.601 full-range (Windows
 // Graphics Capture/Media Foundation sortent du 0-255 complet, pas la plage TV
@@ -268,7 +268,7 @@ float4 PSMainNv12(VSOutput input) : SV_TARGET
   }
 
   /// <summary>
-  /// Chemin accéléré GPU (Etape A) : la texture NV12 sortant du décodeur est consommée
+  /// Chemin accéléré GPU : la texture NV12 sortant du décodeur est consommée
   /// ici directement par le shader NV12 - aucun pixel ne passe par le CPU. Deux SRV
   /// (R8 pour Y, R8G8 pour UV) visent la tranche subresourceIndex de la même texture.
   /// </summary>
